@@ -1,0 +1,17 @@
+namespace BrataDex.Commands
+{
+    internal static class Md5VerificationStates
+    {
+        public const string Verified = "verified";
+        public const string Mismatch = "mismatch";
+        public const string NotVerifiable = "not-verifiable";
+        public const string NotProvided = "not-provided";
+
+        public static bool IsIntegrityWarning(string state)
+        {
+            // Reference equality on the string literals; these work only because the constants are
+            // interned. not-provided is not a warning.
+            return state == Mismatch || state == NotVerifiable;
+        }
+    }
+}

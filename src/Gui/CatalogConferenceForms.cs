@@ -1,0 +1,17 @@
+using System.Windows.Forms;
+using BrataDex.Catalog;
+
+namespace BrataDex.Gui
+{
+    /// <summary>
+    /// Callback of the catalog search that reports whether the progress form's cancel
+    /// button was pressed (plans/2026-07-02.md, Part 11.1).
+    /// </summary>
+    internal delegate bool SearchCancelled();
+
+    /// <summary>
+    /// Callback of the catalog search that reports the progress after every single
+    /// cataloged XSD (plans/2026-07-02.md, Part 11.1).
+    /// </summary>
+    internal delegate void SearchProgress(int done, int total);
+}

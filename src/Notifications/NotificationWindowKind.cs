@@ -1,0 +1,15 @@
+namespace BrataDex.Notifications
+{
+    /// <summary>
+    /// Which notification window an operator notification uses
+    /// (plans/2026-05-18.md, Part 16.6).
+    /// </summary>
+    internal enum NotificationWindowKind
+    {
+        /// <summary>The notification window (blue) for a completed operation.</summary>
+        Result,
+
+        /// <summary>The failure window (red) for a failed operation.</summary>
+        Failure,
+    }
+}

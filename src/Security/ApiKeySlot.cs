@@ -1,0 +1,14 @@
+namespace BrataDex.Security
+{
+    /// <summary>
+    /// Which API key a signature is made with (the dual-key concept, plans/0.3.0.md §5.4).
+    /// </summary>
+    internal enum ApiKeySlot
+    {
+        /// <summary>The stored primary API key (<c>API_KEY</c>).</summary>
+        Primary,
+
+        /// <summary>The not-yet-live successor API key (<c>API_KEY2</c>).</summary>
+        Secondary,
+    }
+}

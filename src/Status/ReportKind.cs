@@ -1,0 +1,45 @@
+namespace BrataDex.Status
+{
+    /// <summary>
+    /// Which notification window, after a notifiable operation, takes a final outcome:
+    /// the informational "erledigt", a computer failure, or a window marking a form
+    /// problem as such.
+    /// </summary>
+    /// <remarks>
+    /// Only the success case has a countdown — the two problem windows stay on the
+    /// screen until they are closed by hand (plans/2026-07-02.md, Part 9.3).
+    /// </remarks>
+    internal enum ReportKind
+    {
+        /// <summary>The operation reached its intended end state.</summary>
+        Success,
+
+        /// <summary>The run started and found nothing to do (empty schedule, no new
+        /// receptions): a real outcome, reported without telling "Erfolgreich" — the
+        /// operator expects something a successful submission or delivery brought, and
+        /// an empty result is not one of them (plans/2026-07-02.md, Part 9.5).</summary>
+        Nothing,
+
+        /// <summary>No final answer yet (for example, reply outstanding); the correlation
+        /// stays in the run marker for a later rerun (plans/2026-05-21.md, Part 31.1).</summary>
+        Pending,
+
+        /// <summary>Final case irrecoverably unclear (plans/2026-05-15.md Part 12.14,
+        /// Part 32): decisions were not stored automatically.</summary>
+        OutcomeUnknown,
+
+        /// <summary>The form was submitted before, and the existing TORVOZA submission data
+        /// file was found again and printed; the new form is not submitted and nothing is
+        /// stored (plans/2026-07-07.md, Part 44).</summary>
+        Duplicate,
+
+        /// <summary>Stable state on the customer side: an official local storage target is
+        /// missing or unusable (plans/2026-06-19.md, Part 38; plans/0.6.0.md §6),
+        /// independent of the operating mode — the negative case of a locally wanted service.</summary>
+        LocalCapture,
+
+        /// <summary>Computer failure (TORVOZA outage, transport, machine state); its window
+        /// stays on the screen until it is closed (plans/2026-07-02.md, Part 9.3).</summary>
+        Failure,
+    }
+}
