@@ -100,14 +100,14 @@ namespace BrataDex.Commands
             try
             {
                 if (DialogSuppression.IsSuppressedByEnvironment()
-                    || !Environment.UserInteractive)
+                    || !DialogSuppression.IsInteractiveSession())
                 {
                     // The reason token is worked out again here, so when both conditions hold the
                     // log says "not-interactive".
                     Log(
                         logger,
                         "event=print-ready-overview-not-shown reason="
-                            + (Environment.UserInteractive ? "suppressed" : "not-interactive")
+                            + (DialogSuppression.IsInteractiveSession() ? "suppressed" : "not-interactive")
                             + " folder=" + handoff.ReplyFolder + ".");
                     return "suppressed";
                 }

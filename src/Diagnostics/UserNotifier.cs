@@ -93,7 +93,7 @@ namespace BrataDex.Diagnostics
         private static bool IsUsageErrorWanted(SettingsStore settings, Logger logger, string correlationId)
         {
             return !DialogSuppression.IsSuppressedByEnvironment()
-                && Environment.UserInteractive
+                && DialogSuppression.IsInteractiveSession()
                 && IsDialogEnabled(settings, ShowErrorDialogSettingKey)
                 && TryClaimWindow(NotificationWindowKind.Failure, logger, correlationId);
         }
@@ -172,7 +172,7 @@ namespace BrataDex.Diagnostics
                     + " correlationId=" + correlationId + ".");
             }
 
-            if (DialogSuppression.IsSuppressedByEnvironment() || !Environment.UserInteractive)
+            if (DialogSuppression.IsSuppressedByEnvironment() || !DialogSuppression.IsInteractiveSession())
             {
                 return false;
             }

@@ -86,7 +86,7 @@ namespace BrataDex.Gui
 
             // A non-interactive session or suppression by the environment ends quietly after the
             // handoff has already been deleted.
-            if (!Environment.UserInteractive || Notifications.DialogSuppression.IsSuppressedByEnvironment())
+            if (!Notifications.DialogSuppression.IsInteractiveSession() || Notifications.DialogSuppression.IsSuppressedByEnvironment())
             {
                 return 0;
             }

@@ -31,5 +31,17 @@ namespace BrataDex.Notifications
 				|| string.Equals(raw, "true", StringComparison.OrdinalIgnoreCase)
 				|| string.Equals(raw, "yes", StringComparison.OrdinalIgnoreCase);
 		}
+
+		/// <summary>
+		/// The gate every window asks. Mono reports UserInteractive as false even with a display,
+		/// so there a set DISPLAY counts as an interactive session.
+		/// </summary>
+		public static bool IsInteractiveSession()
+		{
+			if (Environment.UserInteractive)
+				return true;
+			return Type.GetType("Mono.Runtime") != null
+				&& !string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY"));
+		}
 	}
 }
