@@ -126,7 +126,7 @@ namespace BrataDex.Rendering
                 }
 
                 composer.SubHeading("Krankengeldzeiträume");
-                composer.Table(new[] { "Von", "Bis", "Arbeitsunfähigkeit" }, new[] { 110f, 110f, 150f }, null, rows);
+                composer.Table(new[] { "Von", "Bis", "Arbeitsunfähigkeit" }, new[] { 150f, 150f, 175f }, null, rows);
             }
 
             for (int index = 0; index < kbCase.Warnings.Count; index++)
