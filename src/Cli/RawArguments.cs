@@ -152,7 +152,7 @@ namespace BrataDex.Cli
         /// Reports whichever leftover token appears first in argv, so the message points at the
         /// earliest offending argument.
         /// </summary>
-        public void EnsureFullyConsumed(string commandNameForMessage, string positionalRejectionOverride)
+        public void EnsureFullyConsumed(string commandNameForMessage, string positionalRejectionOverride = null)
         {
             NamedToken firstNamed = null;
             PositionalToken firstPositional = null;
