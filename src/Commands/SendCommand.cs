@@ -103,7 +103,7 @@ namespace BrataDex.Commands
                 deleteArchiveDirectory,
                 archivedPath,
                 result.OutcomeUnknown,
-                result.IsLocalCapture);
+                result.IsLocalCapture) { HttpStatus = result.HttpStatus };
         }
 
         // Best effort by design: any failure is reported and the command's

@@ -345,9 +345,9 @@ namespace BrataDex.Commands
                 int elapsedSeconds = WorkflowTiming.GetElapsedSeconds(submittedAtUtc);
                 string statusText = string.IsNullOrEmpty(result.Status) ? "(empty)" : result.Status;
                 string lastError = "Send returned non-retriable status " + statusText + ".";
-                // Only a reason other than Unknown counts as an unsettled outcome, so Unknown
+                // Only a reason other than None counts as an unsettled outcome, so None
                 // still falls through to failed.
-                bool settlesOutcomeUnknown = result.OutcomeUnknown != OutcomeUnknownReason.Unknown;
+                bool settlesOutcomeUnknown = result.OutcomeUnknown != OutcomeUnknownReason.None;
                 string workflowStatus = settlesOutcomeUnknown ? "pending" : "failed";
                 operatorStatus = result.Status;
                 operatorStatusMessage = result.Message;
@@ -550,7 +550,7 @@ namespace BrataDex.Commands
                                     // received again within this run.
                                     if (!receiveResult.HasReceivedFile)
                                     {
-                                        int elapsedSeconds = WorkflowTiming.GetElapsedSeconds(submittedAtUtc);
+                                        int pendingElapsedSeconds = WorkflowTiming.GetElapsedSeconds(submittedAtUtc);
                                         string lastError = "Receive returned status 000 but no attachment payload was present.";
 
                                         recorder.RecordReplyOutstanding(matchedReplyProtocol, lastError);
@@ -561,7 +561,7 @@ namespace BrataDex.Commands
                                             SendResult = sendResult,
                                             ReceiveResult = receiveResult,
                                             MatchedReplyProtocol = matchedReplyProtocol,
-                                            ElapsedSeconds = elapsedSeconds,
+                                            ElapsedSeconds = pendingElapsedSeconds,
                                             MaxWaitSeconds = maxWaitSeconds,
                                             CorrelationId = correlationId,
                                             StateFilePath = stateFilePath,

@@ -62,7 +62,7 @@ namespace BrataDex.Cli.Commands
 
             // An unknown outcome gets its own exit code 3, distinct from failure (1), so callers
             // can tell "not confirmed" from "rejected".
-            if (result.OutcomeUnknown != ConfirmationOutcome.NotApplicable)
+            if (result.OutcomeUnknown != OutcomeUnknownReason.None)
             {
                 context.Report = OperatorReport.ForUnknownOutcome(OperationKind.Inspect, result.OutcomeUnknown, result.HttpStatus);
                 return 3;

@@ -86,7 +86,7 @@ namespace BrataDex.Cli.Commands
         {
             // An unknown outcome is only reported as such when nothing was downloaded or left
             // unstored; otherwise the known results take precedence.
-            if (result.OutcomeUnknown != OutcomeUnknown.None && result.DownloadedCount == 0 && result.NotStoredCount == 0)
+            if (result.OutcomeUnknown != OutcomeUnknownReason.None && result.DownloadedCount == 0 && result.NotStoredCount == 0)
             {
                 return OperatorReport.ForUnknownOutcome(OperationKind.Receive, result.OutcomeUnknown, result.HttpStatus);
             }

@@ -61,7 +61,7 @@ namespace BrataDex.Cli.Commands
 
             // Exit code 3 is shared by an unknown outcome and a pending reply; 1 is kept for
             // definite failures.
-            if (result.OutcomeUnknown != OutcomeUnknown.None)
+            if (result.OutcomeUnknown != OutcomeUnknownReason.None)
             {
                 context.Report = OperatorReport.ForUnknownOutcome(Operation, result.OutcomeUnknown, result.HttpStatus);
                 return 3;

@@ -87,7 +87,7 @@ namespace BrataDex.Cli.Commands
                 return OperatorReport.LocalCapture(OperationKind.Send);
             }
 
-            if (outcome.OutcomeUnknown != OutcomeUnknown.None)
+            if (outcome.OutcomeUnknown != OutcomeUnknownReason.None)
             {
                 return OperatorReport.ForUnknownOutcome(OperationKind.Send, outcome.OutcomeUnknown, outcome.HttpStatus);
             }
