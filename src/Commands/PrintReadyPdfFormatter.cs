@@ -82,7 +82,7 @@ namespace BrataDex.Commands
 
         // Header lines wrapped to the line length, followed by a blank
         // line. Empty when there is no header.
-        private static IList<string> BuildHeader(string sheetHeader)
+        internal static IList<string> BuildHeader(string sheetHeader)
         {
             List<string> lines = new List<string>();
             if (!string.IsNullOrEmpty(sheetHeader))
@@ -97,7 +97,8 @@ namespace BrataDex.Commands
         // Paginates every logical page into sheets of at most
         // MaxLinesPerPage lines, with the header repeated on each sheet.
         // `header` must be smaller than the sheet.
-        private static IList<string[]> BuildSheets(string[] logicalPages, IList<string> header)
+        // ReceivedFilePrintService draws these same sheets, so a printed copy matches the PDF.
+        internal static IList<string[]> BuildSheets(string[] logicalPages, IList<string> header)
         {
             List<string[]> sheets = new List<string[]>();
             // A header of MaxLinesPerPage lines or more leaves contentPerSheet at zero or less,
