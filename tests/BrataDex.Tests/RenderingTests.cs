@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using BrataDex.Commands;
 using BrataDex.Rendering;
 using Xunit;
 
@@ -81,6 +82,43 @@ namespace BrataDex.Tests
             Assert.Contains("ungültige Kodierung", TextOf(parts[0]));
             Assert.StartsWith("NICHT ZUGEORDNET", parts[1].Document.Pages[0].Ops[1].Text);
             Assert.Contains("Muster Max", TextOf(parts[1]));
+        }
+
+        [Fact]
+        public void RebuildPrintReady_WritesOnePdfPerEmployerAndInternFallbacks_SecondRunReportsThemUnchanged()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "bratadex-rebuild-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            try
+            {
+                foreach (string name in new[] { "KB_TWO_CASES.txt", "KB_MALFORMED.txt", "CM_TWO_CASES.xml", "CM_MALFORMED.xml", "OTHER.txt", "mitteilung_0001.xml" })
+                {
+                    string target = Path.Combine(folder, name);
+                    File.WriteAllBytes(target, Sample(name));
+                    // Replies written in the last two minutes are skipped as possibly still being received.
+                    File.SetLastWriteTimeUtc(target, DateTime.UtcNow.AddMinutes(-10));
+                }
+
+                PrintReadyRebuildResult first = new PrintReadyRebuilder(null).Execute(folder, false);
+                List<string> written = new List<string>();
+                foreach (string path in Directory.GetFiles(Path.Combine(folder, "print-ready")))
+                {
+                    written.Add(Path.GetFileName(path));
+                }
+
+                written.Sort(StringComparer.Ordinal);
+                Assert.Equal(new[] { "CM_MALFORMED_INTERN.pdf", "CM_TWO_CASES_11-1234567.pdf", "KB_MALFORMED_INTERN.pdf", "KB_TWO_CASES_11-1234567.pdf", "KB_TWO_CASES_11-7654321.pdf" }, written);
+                Assert.Equal("completed-with-fallbacks", first.Status);
+                Assert.Equal(2, first.FallbackFileCount);
+
+                PrintReadyRebuildResult second = new PrintReadyRebuilder(null).Execute(folder, false);
+                Assert.Equal(5, second.UnchangedFileCount);
+                Assert.Equal(0, second.RebuiltFileCount);
+            }
+            finally
+            {
+                Directory.Delete(folder, true);
+            }
         }
 
         [Fact]
