@@ -36,7 +36,8 @@ namespace BrataDex.Notifications
 			{
 				using (Process process = Process.GetCurrentProcess())
 				{
-					if (process.MainModule != null && !string.IsNullOrEmpty(process.MainModule.FileName))
+					// Under Mono the main module is the runtime, so the entry assembly below names this program.
+					if (!IsMono() && process.MainModule != null && !string.IsNullOrEmpty(process.MainModule.FileName))
 						return process.MainModule.FileName;
 				}
 			}
@@ -67,7 +68,48 @@ namespace BrataDex.Notifications
 				return true;
 			if (TryCreate(exePath, arguments, DETACHED_PROCESS))
 				return true;
-			return false;
+			// Without kernel32 (Mono on Linux) the child is started through Process.Start instead.
+			return createProcessMissing && TryStart(exePath, arguments);
+		}
+
+		private static bool createProcessMissing;
+
+		private static bool IsMono()
+		{
+			return Type.GetType("Mono.Runtime") != null;
+		}
+
+		private static bool TryStart(string exePath, string arguments)
+		{
+			try
+			{
+				ProcessStartInfo info = new ProcessStartInfo();
+				// Under Mono the runtime runs the program file named as its first argument.
+				info.FileName = IsMono() ? MonoRuntimePath() : exePath;
+				info.Arguments = IsMono() ? "\"" + exePath + "\" " + (arguments ?? string.Empty) : arguments;
+				info.UseShellExecute = false;
+				// Redirected and then closed, so the child keeps none of the parent's standard streams
+				// (a caller reading this program's output is not held open by the dialog).
+				info.RedirectStandardInput = true;
+				info.RedirectStandardOutput = true;
+				info.RedirectStandardError = true;
+				using (Process child = Process.Start(info))
+				{
+					return child != null;
+				}
+			}
+			catch
+			{
+				return false;
+			}
+		}
+
+		private static string MonoRuntimePath()
+		{
+			using (Process process = Process.GetCurrentProcess())
+			{
+				return process.MainModule != null && !string.IsNullOrEmpty(process.MainModule.FileName) ? process.MainModule.FileName : "mono";
+			}
 		}
 
 		private const uint CREATE_BREAKAWAY_FROM_JOB = 0x01000000;
@@ -139,6 +181,11 @@ namespace BrataDex.Notifications
 				CloseHandle(info.hThread);
 				CloseHandle(info.hProcess);
 				return true;
+			}
+			catch (Exception missing) when (missing is DllNotFoundException || missing is EntryPointNotFoundException)
+			{
+				createProcessMissing = true;
+				return false;
 			}
 			catch
 			{
