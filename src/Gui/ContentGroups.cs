@@ -1,5 +1,3 @@
-using BrataDex.Catalog;
-
 namespace BrataDex.Gui
 {
     /// <summary>

@@ -98,11 +98,11 @@ namespace BrataDex.Gui
                 return null;
             }
 
-            // Only Available or Internal entries of a known kind with a readable layout are
+            // Only Account or Internal entries of a known kind with a readable layout are
             // searched per part; everything else uses the raw source text.
             if (!(entry.SourceKindKnown
                 && ReceivedReplyClassifier.HasReadableLayout(entry.SourceKind)
-                && (entry.Group == CatalogGroupKind.Available
+                && (entry.Group == CatalogGroupKind.Account
                     || entry.Group == CatalogGroupKind.Internal)))
             {
                 return texts.Raw();
@@ -111,7 +111,7 @@ namespace BrataDex.Gui
             IDictionary<string, SearchableText> parts = texts.Parts();
             if (parts == null)
             {
-                // When layout fails, Internal entries still fall back to the raw text; Available
+                // When layout fails, Internal entries still fall back to the raw text; Account
                 // entries then give no hit.
                 if (entry.Group == CatalogGroupKind.Internal)
                 {
