@@ -181,7 +181,7 @@ namespace BrataDex.Gui
 
         public PrintCopyRequest ToPrintRequest()
         {
-            return new PrintCopyRequest(PdfPath, SourcePath, PartTail);
+            return new PrintCopyRequest(PdfPath, SourcePath);
         }
 
         internal static bool IsMarkableGroup(CatalogGroupKind kind)
