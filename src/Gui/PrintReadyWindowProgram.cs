@@ -114,6 +114,8 @@ namespace BrataDex.Gui
 
                 if (windowLock == null)
                 {
+                    // Parked first, as the launcher does, so the open window gets this handoff's highlights and mode.
+                    OverviewWindowLock.LeavePendingHandoff(handoff);
                     OverviewWindowLock.SignalOpenWindow(handoff.ReplyFolder);
                     Log(logger, "event=print-ready-overview-window reason=already-open folder=" + handoff.ReplyFolder + ".");
                     return;
