@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Printing;
+using System.Drawing.Text;
 using System.IO;
 using System.Text;
 using System.Windows.Forms;
@@ -24,6 +26,13 @@ namespace BrataDex.Commands
         private const float SheetFirstBaseline = 45f;
         private const float SheetLineHeight = 11f;
         private const float SheetFontSize = 9f;
+
+        // Arial and Courier New have the metrics of Helvetica and Courier, the PDFs' fonts.
+        private const string SansFamily = "Arial";
+        private const string MonospaceFamily = "Courier New";
+        private const float TextScale = 100f;
+
+        private static readonly Dictionary<string, float> BaselineRatios = new Dictionary<string, float>();
 
         private static readonly Encoding WinAnsi = Encoding.GetEncoding(
             1252, EncoderFallback.ReplacementFallback, DecoderFallback.ReplacementFallback);
@@ -331,7 +340,7 @@ namespace BrataDex.Commands
             // printable area, so move back by the hard margins (hundredths of an inch).
             graphics.PageUnit = GraphicsUnit.Point;
             graphics.TranslateTransform(-pageSettings.HardMarginX * 0.72f, -pageSettings.HardMarginY * 0.72f);
-            graphics.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAlias;
+            graphics.TextRenderingHint = TextRenderingHint.AntiAlias;
 
             if (job.LayoutPages != null)
             {
@@ -344,16 +353,13 @@ namespace BrataDex.Commands
             }
 
             string[] lines = job.TextSheets[pageIndex];
-            using (FontFamily family = ResolveFamily("Courier New", FontFamily.GenericMonospace))
+            for (int i = 0; i < lines.Length; i++)
             {
-                for (int i = 0; i < lines.Length; i++)
+                string line = ToWinAnsi(lines[i]);
+                if (line.Length > 0)
                 {
-                    string line = ToWinAnsi(lines[i]);
-                    if (line.Length > 0)
-                    {
-                        DrawText(graphics, family, FontStyle.Regular, SheetFontSize, 0f, SheetMargin,
-                            SheetFirstBaseline + (i * SheetLineHeight), line);
-                    }
+                    DrawText(graphics, MonospaceFamily, FontStyle.Regular, null, SheetFontSize, 0f, SheetMargin,
+                        SheetFirstBaseline + (i * SheetLineHeight), line);
                 }
             }
         }
@@ -370,47 +376,114 @@ namespace BrataDex.Commands
                     }
                     break;
                 case DrawOpKind.Rule:
-                    using (Pen pen = new Pen(color, op.Size))
+                    // A butt-capped PDF stroke is this rectangle; Mono moves pen lines by half a
+                    // point, fills it does not.
+                    using (SolidBrush brush = new SolidBrush(color))
                     {
-                        graphics.DrawLine(pen, op.X, op.Y, op.X + op.Width, op.Y);
+                        graphics.FillRectangle(brush, op.X, op.Y - (op.Size / 2f), op.Width, op.Size);
                     }
                     break;
                 case DrawOpKind.Text:
                     if (op.Text.Length != 0)
                     {
-                        // Arial has Helvetica's metrics, which the composer measured with.
-                        using (FontFamily family = ResolveFamily("Arial", FontFamily.GenericSansSerif))
-                        {
-                            DrawText(graphics, family, op.Font == LayoutFont.Bold ? FontStyle.Bold : FontStyle.Regular,
-                                op.Size, op.Gray, op.X, op.Y, op.Text);
-                        }
+                        DrawText(graphics, SansFamily, op.Font == LayoutFont.Bold ? FontStyle.Bold : FontStyle.Regular,
+                            op.Font, op.Size, op.Gray, op.X, op.Y, op.Text);
                     }
                     break;
             }
         }
 
-        /// <summary>Draws text with its baseline at y, as the PDF places it.</summary>
-        private static void DrawText(Graphics graphics, FontFamily family, FontStyle style, float size, float gray,
-            float x, float baseline, string text)
+        /// <summary>
+        /// Draws text with its baseline at y and every glyph at the x the PDF gives it: the
+        /// library's own layout rounds and kerns advances, so each glyph is placed from the
+        /// Helvetica widths the composer measured with (Courier: 600/1000 of the size).
+        /// The font is sized in World units: Mono draws a Point-sized font on a printer page at
+        /// the display resolution over 72 whatever PageUnit says, while World units follow PageUnit
+        /// as lines do. The text is drawn TextScale times larger under a 1/TextScale transform,
+        /// so no position is rounded to whole points.
+        /// </summary>
+        private static void DrawText(Graphics graphics, string familyName, FontStyle style, LayoutFont? metrics,
+            float size, float gray, float x, float baseline, string text)
         {
-            float ascent = size * family.GetCellAscent(style) / family.GetEmHeight(style);
-            using (Font font = new Font(family, size * MonoPrinterTextScale(), style, GraphicsUnit.Point))
-            using (SolidBrush brush = new SolidBrush(GrayColor(gray)))
+            GraphicsState state = graphics.Save();
+            try
             {
-                graphics.DrawString(text, font, brush, x, baseline - ascent, StringFormat.GenericTypographic);
+                graphics.TranslateTransform(x, baseline - (BaselineRatio(familyName, style) * size));
+                graphics.ScaleTransform(1f / TextScale, 1f / TextScale);
+                using (FontFamily family = ResolveFamily(familyName))
+                using (Font font = new Font(family, size * TextScale, style, GraphicsUnit.World))
+                using (SolidBrush brush = new SolidBrush(GrayColor(gray)))
+                {
+                    float advance = 0f;
+                    for (int i = 0; i < text.Length; i++)
+                    {
+                        string glyph = text[i].ToString();
+                        if (text[i] != ' ')
+                        {
+                            graphics.DrawString(glyph, font, brush, advance * TextScale, 0f, StringFormat.GenericTypographic);
+                        }
+                        advance += metrics.HasValue ? StandardFontMetrics.Measure(metrics.Value, size, glyph) : size * 0.6f;
+                    }
+                }
+            }
+            finally
+            {
+                graphics.Restore(state);
             }
         }
 
         /// <summary>
-        /// Mono draws text on a printer page at 100/72 of its size whatever PageUnit says, while lines
-        /// follow PageUnit; the font is made smaller by the same factor so the page matches the PDF.
+        /// Where the drawing library puts the baseline below the top it is given, per unit of font
+        /// size. It differs by engine (GDI+ uses the cell ascent, Mono's Pango the font's ascender),
+        /// so it is measured once: the bottom of an "H" drawn at two sizes on a bitmap.
         /// </summary>
-        private static float MonoPrinterTextScale()
+        private static float BaselineRatio(string familyName, FontStyle style)
         {
-            return Type.GetType("Mono.Runtime") != null ? 72f / 100f : 1f;
+            string key = familyName + "|" + style;
+            float ratio;
+            lock (BaselineRatios)
+            {
+                if (BaselineRatios.TryGetValue(key, out ratio))
+                {
+                    return ratio;
+                }
+            }
+
+            ratio = (MeasureBaseline(familyName, style, 400f) - MeasureBaseline(familyName, style, 200f)) / 200f;
+            lock (BaselineRatios)
+            {
+                BaselineRatios[key] = ratio;
+            }
+            return ratio;
         }
 
-        private static FontFamily ResolveFamily(string name, FontFamily fallback)
+        private static int MeasureBaseline(string familyName, FontStyle style, float size)
+        {
+            using (Bitmap bitmap = new Bitmap(400, 520))
+            using (Graphics graphics = Graphics.FromImage(bitmap))
+            using (FontFamily family = ResolveFamily(familyName))
+            using (Font font = new Font(family, size, style, GraphicsUnit.World))
+            {
+                graphics.PageUnit = GraphicsUnit.Pixel;
+                graphics.Clear(Color.White);
+                graphics.DrawString("H", font, Brushes.Black, 0f, 0f, StringFormat.GenericTypographic);
+                // The lowest inked row is the baseline: H has no overshoot.
+                for (int y = bitmap.Height - 1; y >= 0; y--)
+                {
+                    for (int x = 0; x < bitmap.Width; x += 2)
+                    {
+                        if (bitmap.GetPixel(x, y).R < 128)
+                        {
+                            return y + 1;
+                        }
+                    }
+                }
+            }
+
+            return 0;
+        }
+
+        private static FontFamily ResolveFamily(string name)
         {
             try
             {
@@ -418,7 +491,9 @@ namespace BrataDex.Commands
             }
             catch (ArgumentException)
             {
-                return new FontFamily(fallback.Name);
+                return new FontFamily(name == MonospaceFamily
+                    ? GenericFontFamilies.Monospace
+                    : GenericFontFamilies.SansSerif);
             }
         }
 
