@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using BrataDex.Cli;
-using BrataDex.Cli.Commands;
 using BrataDex.Configuration;
 using BrataDex.Credentials;
 using BrataDex.Logging;
@@ -32,10 +31,11 @@ namespace BrataDex.Tests
             return SettingsStore.Load(Path.Combine(folder, "bratadex.exe.config"), Path.Combine(folder, "shared.config"), Path.Combine(folder, "user", "user.config"));
         }
 
-        private int Run(ICommand command, SettingsStore settings, params string[] args)
+        private int Run(string name, SettingsStore settings, params string[] args)
         {
+            ICommand command = new CommandRegistry().Resolve(name);
             string[] all = new string[args.Length + 1];
-            all[0] = command.Name;
+            all[0] = name;
             Array.Copy(args, 0, all, 1, args.Length);
             command.Bind(RawArguments.Parse(all));
             CommandContext context = new CommandContext(settings, new CredentialStore(settings), new Logger(Path.Combine(folder, "run.log")), "test");
@@ -48,7 +48,7 @@ namespace BrataDex.Tests
             string passwordFile = Path.Combine(folder, "pw.txt");
             File.WriteAllText(passwordFile, "\uFEFFgeheim-Ä\r\n");
 
-            Assert.Equal(0, Run(new SetCredentialsCommand(), LoadSettings(), "--seriennummer", "S-123", "--kundenpasswort-file", passwordFile));
+            Assert.Equal(0, Run("set-credentials", LoadSettings(), "--seriennummer", "S-123", "--kundenpasswort-file", passwordFile));
 
             Assert.False(File.Exists(passwordFile));
             string stored = File.ReadAllText(Path.Combine(folder, "user", "user.config"));
@@ -64,27 +64,27 @@ namespace BrataDex.Tests
             string passwordFile = Path.Combine(folder, "empty.txt");
             File.WriteAllText(passwordFile, "  \r\n");
 
-            Assert.Throws<ArgumentException>(() => Run(new SetCredentialsCommand(), LoadSettings(), "--seriennummer", "S", "--kundenpasswort-file", passwordFile));
+            Assert.Throws<ArgumentException>(() => Run("set-credentials", LoadSettings(), "--seriennummer", "S", "--kundenpasswort-file", passwordFile));
             Assert.False(File.Exists(passwordFile));
         }
 
         [Fact]
         public void ASavedSlotIsWhatTheNextRunReadsAndRotateSwitchesToSecondary()
         {
-            Assert.Equal(0, Run(new SetApiKeySlotCommand(), LoadSettings(), "secondary"));
+            Assert.Equal(0, Run("set-api-key-slot", LoadSettings(), "secondary"));
             Assert.Equal(ApiKeySlot.Secondary, new CommandContext(LoadSettings(), null, null, "t").ApiKeys.ActiveSlot);
 
-            Assert.Equal(0, Run(new SetApiKeySlotCommand(), LoadSettings(), "primary"));
-            Assert.Equal(0, Run(new RotateApiKeyCommand(), LoadSettings()));
+            Assert.Equal(0, Run("set-api-key-slot", LoadSettings(), "primary"));
+            Assert.Equal(0, Run("rotate-api-key", LoadSettings()));
             Assert.Equal("Secondary", LoadSettings().GetSetting("ApiKeyActiveSlot", ""));
 
-            Assert.Equal(0, Run(new ApiKeyStatusCommand(), LoadSettings()));
+            Assert.Equal(0, Run("api-key-status", LoadSettings()));
         }
 
         [Fact]
         public void AMistypedSlotIsRefusedOnTheCommandLineAndInTheSettings()
         {
-            Assert.ThrowsAny<ArgumentException>(() => Run(new SetApiKeySlotCommand(), LoadSettings(), "tertiary"));
+            Assert.ThrowsAny<ArgumentException>(() => Run("set-api-key-slot", LoadSettings(), "tertiary"));
             ApiKeySlot slot;
             Assert.False(ApiKeyProvider.TryParseSlot("1", out slot));
 

@@ -5,7 +5,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using BrataDex.Cli;
-using BrataDex.Cli.Commands;
 using BrataDex.Configuration;
 using BrataDex.Credentials;
 using BrataDex.Logging;
@@ -44,7 +43,7 @@ namespace BrataDex.Tests
                 + port + "/feed/bratadex-update.txt\"/></appSettings></configuration>");
             SettingsStore settings = SettingsStore.Load(Path.Combine(folder, "main.config"), Path.Combine(folder, "s.config"), Path.Combine(folder, "u.config"));
             CommandContext context = new CommandContext(settings, new CredentialStore(settings), new Logger(Path.Combine(folder, "run.log")), "t");
-            UpdateCliCommand command = new UpdateCliCommand();
+            ICommand command = new CommandRegistry().Resolve("update");
             command.Bind(RawArguments.Parse(new[] { "update", "--check" }));
             StringWriter output = new StringWriter();
             TextWriter original = Console.Out;
