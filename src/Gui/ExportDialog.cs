@@ -24,7 +24,7 @@ namespace BrataDex.Gui
             ShowInTaskbar = false;
             ClientSize = new Size(560, 190);
 
-            Label account = new Label { Text = "Beitragskonto: " + accountLabel, AutoSize = false, AutoEllipsis = true, Location = new Point(12, 12), Size = new Size(536, 20) };
+            Label account = new Label { Text = accountLabel, AutoSize = false, AutoEllipsis = true, Location = new Point(12, 12), Size = new Size(536, 20) };
             Label what = new Label
             {
                 Text = (fileCount == 1 ? "1 Datei wird" : fileCount + " Dateien werden") + " in den Unterordner \u201E" + accountKey
