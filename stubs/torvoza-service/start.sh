@@ -16,7 +16,7 @@ if [ -z "$port" ] || [ -z "$keys" ]; then
     exit 2
 fi
 exe="$here/bin/torvoza-standin.exe"
-[ -f "$exe" ] || dotnet build -nologo -v q "$here/TorvozaStandIn.csproj" >&2
+[ "$exe" -nt "$here/Program.cs" ] || dotnet build -nologo -v q "$here/TorvozaStandIn.csproj" >&2
 
 certs="$base/certs"
 mkdir -p "$certs" "$data/inbox"
