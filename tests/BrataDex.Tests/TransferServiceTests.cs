@@ -306,6 +306,8 @@ namespace BrataDex.Tests
             {
                 // already gone
             }
+
+            Directory.Delete(DataDirectory, true);
         }
     }
 }
