@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using BrataDex.Cli;
-using BrataDex.Cli.Commands;
 using BrataDex.Configuration;
 using BrataDex.Credentials;
 using BrataDex.Logging;
@@ -53,7 +52,7 @@ namespace BrataDex.Tests
             CommandContext context = NewContext(null);
 
             string stdout;
-            int exitCode = Run(new SendWithConfirmationCliCommand(), context, out stdout, "send-with-confirmation", "--input-path", input, "--max-wait-seconds", "30", "--poll-interval-seconds", "1");
+            int exitCode = Run(context, out stdout, "send-with-confirmation", "--input-path", input, "--max-wait-seconds", "30", "--poll-interval-seconds", "1");
 
             Assert.Equal(0, exitCode);
             Assert.Contains("workflowStatus=received", stdout);
@@ -68,7 +67,7 @@ namespace BrataDex.Tests
         {
             string name = DropIntoInbox("OTHER.txt");
             string stdout;
-            int exitCode = Run(new ListCliCommand(), NewContext(null), out stdout, "list");
+            int exitCode = Run(NewContext(null), out stdout, "list");
 
             Assert.Equal(0, exitCode);
             Assert.Matches("ruecksendung=[0-9]+\\|" + name, stdout);
@@ -82,7 +81,7 @@ namespace BrataDex.Tests
             string protocol = ProtocolOf(context, name);
 
             string stdout;
-            int exitCode = Run(new ReceiveCliCommand(), context, out stdout, "receive", protocol);
+            int exitCode = Run(context, out stdout, "receive", protocol);
 
             Assert.Equal(0, exitCode);
             Assert.Contains("receive.md5=verified", stdout);
@@ -97,13 +96,13 @@ namespace BrataDex.Tests
             CommandContext first = NewContext(null);
             string stdout;
 
-            Assert.Equal(0, Run(new ReceiveAllCliCommand(), first, out stdout, "receive-all"));
+            Assert.Equal(0, Run(first, out stdout, "receive-all"));
             Assert.Contains(first.ReceivedFilePaths, p => Path.GetFileName(p) == name);
             Assert.Equal(first.ReceivedFilePaths.Count, first.ReceivedFilePaths.Distinct().Count());
             Assert.True(File.Exists(Path.Combine(folder, "out", "receive-all-state.jsonl")));
 
             CommandContext second = NewContext(null);
-            Assert.Equal(0, Run(new ReceiveAllCliCommand(), second, out stdout, "receive-all"));
+            Assert.Equal(0, Run(second, out stdout, "receive-all"));
             Assert.Empty(second.ReceivedFilePaths ?? new string[0]);
             Assert.Equal(ReportKind.Nothing, second.Report.Kind);
         }
@@ -139,9 +138,10 @@ namespace BrataDex.Tests
             return new CommandContext(settings, new CredentialStore(settings), new Logger(Path.Combine(folder, "run.log")), "test");
         }
 
-        /// <summary>Binds and runs a command as Program does, with its console output.</summary>
-        private static int Run(ICommand command, CommandContext context, out string stdout, params string[] args)
+        /// <summary>Resolves, binds and runs a command as Program does, with its console output.</summary>
+        private static int Run(CommandContext context, out string stdout, params string[] args)
         {
+            ICommand command = new CommandRegistry().Resolve(args[0]);
             TextWriter original = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetOut(output);
