@@ -292,7 +292,7 @@ namespace BrataDex.Gui
             return "loaded";
         }
 
-        private static Logger BuildLogger(string logPath)
+        internal static Logger BuildLogger(string logPath)
         {
             if (string.IsNullOrEmpty(logPath))
             {

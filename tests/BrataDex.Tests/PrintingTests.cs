@@ -5,6 +5,7 @@ using System.Text;
 using BrataDex.Cli;
 using BrataDex.Cli.Commands;
 using BrataDex.Commands;
+using BrataDex.Diagnostics;
 using BrataDex.Logging;
 using BrataDex.Rendering;
 using Xunit;
@@ -44,6 +45,30 @@ namespace BrataDex.Tests
             string text = File.ReadAllText(Path.Combine(preview, "OTHER.txt"));
             Assert.Contains("\f", text);
             Assert.DoesNotContain("***", text);
+        }
+
+        [Fact]
+        public void PrintingTheFilesOfAResultFileNeedsAnOperatorAtTheScreen()
+        {
+            string replies = ReplyFolder();
+            string resultFile = Path.Combine(Path.GetDirectoryName(replies), "r.txt");
+            ReceivedFileListFile.Write(resultFile, new List<string> { Path.Combine(replies, "KB_TWO_CASES.txt"), Path.Combine(replies, "gone.txt") }, null);
+            string display = Environment.GetEnvironmentVariable("DISPLAY");
+            Environment.SetEnvironmentVariable("DISPLAY", null);
+            ICommand command = new CommandRegistry().Resolve("print-files");
+            CommandContext context = new CommandContext(null, null, null, "t");
+            try
+            {
+                command.Bind(RawArguments.Parse(new string[] { "print-files", "--from-result-file", resultFile }));
+                Assert.Equal(1, command.Execute(context));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("DISPLAY", display);
+            }
+
+            Assert.Equal(BrataDex.Status.ReportKind.Failure, context.Report.Kind);
+            Assert.Equal("print.status=skipped-non-interactive", context.Report.Advice.ConsoleMessage);
         }
 
         [Fact]
@@ -115,7 +140,7 @@ namespace BrataDex.Tests
 
         private static int DryRun(string replies, string preview)
         {
-            PrintFilesCliCommand command = new PrintFilesCliCommand();
+            ICommand command = new CommandRegistry().Resolve("print-files");
             command.Bind(RawArguments.Parse(new string[] { "print-files", "--input-path", replies, "--dry-run", "--output-path", preview }));
             CommandContext context = new CommandContext(null, null, new Logger(Path.Combine(Path.GetDirectoryName(replies), "run.log")), "t");
             return command.Execute(context);
@@ -133,26 +158,12 @@ namespace BrataDex.Tests
         {
             string replies = Path.Combine(Path.Combine(Path.GetTempPath(), "bratadex-printing-" + Guid.NewGuid().ToString("N")), "replies");
             Directory.CreateDirectory(replies);
-            string samples = SamplesDirectory();
+            string samples = RenderingTests.SamplesDirectory();
             foreach (string name in SampleNames)
             {
                 File.Copy(Path.Combine(samples, name), Path.Combine(replies, name));
             }
             return replies;
-        }
-
-        /// <summary>shared/samples, found upward from the test assembly (CI puts shared/ beside the clone).</summary>
-        private static string SamplesDirectory()
-        {
-            for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
-            {
-                string candidate = Path.Combine(Path.Combine(dir.FullName, "shared"), "samples");
-                if (Directory.Exists(candidate))
-                {
-                    return candidate;
-                }
-            }
-            throw new DirectoryNotFoundException("shared/samples not found above " + AppDomain.CurrentDomain.BaseDirectory);
         }
     }
 }

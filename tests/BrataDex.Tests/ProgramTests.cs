@@ -10,7 +10,7 @@ using Xunit;
 
 namespace BrataDex.Tests
 {
-    /// <summary>Jobs 1, 2 and 17: what Program.Main answers itself, before settings and log.</summary>
+    /// <summary>Jobs 1, 2, 15, 16 and 17: what Program.Main answers itself, before settings and log, and the overview command.</summary>
     public class ProgramTests
     {
         private static int Main(string[] args, out string output)
@@ -67,5 +67,55 @@ namespace BrataDex.Tests
             Assert.False(File.Exists(path));
             Assert.Equal(0, Main(new[] { "show-error", path }, out output));
         }
-    }
+    
+        [Fact]
+        public void TheOverviewWindowDescribesTheRebuiltFolderByAccountAndFindsNames()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), "bratadex-overview-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            foreach (string name in new[] { "KB_TWO_CASES.txt", "CM_TWO_CASES.xml", "KB_MALFORMED.txt" })
+            {
+                string target = Path.Combine(folder, name);
+                File.Copy(Path.Combine(RenderingTests.SamplesDirectory(), name), target);
+                File.SetLastWriteTimeUtc(target, DateTime.UtcNow.AddMinutes(-10));
+            }
+
+            new BrataDex.Commands.PrintReadyRebuilder(null).Execute(folder, false);
+            BrataDex.Gui.OverviewHandoff handoff = new BrataDex.Gui.OverviewHandoff();
+            handoff.ReplyFolder = folder;
+            string handoffFile = handoff.WriteToTempFile();
+            string output;
+
+            Assert.Equal(0, Main(new[] { "print-ready-window", handoffFile, "--describe", "--search", "Muster" }, out output));
+            Assert.Contains("overview.group=account|key=11-1234567|files=2", output);
+            Assert.Contains("overview.group=account|key=11-7654321|files=1", output);
+            Assert.Contains("overview.file=KB_MALFORMED_INTERN.pdf|group=internal", output);
+            Assert.Contains("overview.search.hit=CM_TWO_CASES_11-1234567.pdf", output);
+            Assert.False(File.Exists(handoffFile));
+        }
+
+        [Fact]
+        public void TheOverviewCommandHandsTheFolderOnAndRefusesAMissingOne()
+        {
+            Environment.SetEnvironmentVariable("BRATADEX_SUPPRESS_DIALOG", "1");
+            BrataDex.Cli.ICommand command = new BrataDex.Cli.CommandRegistry().Resolve("print-ready-overview");
+            BrataDex.Cli.CommandContext context = new BrataDex.Cli.CommandContext(null, null, null, "t");
+            command.Bind(BrataDex.Cli.RawArguments.Parse(new[] { "print-ready-overview", "--input-path", Path.GetTempPath() }));
+            TextWriter original = Console.Out;
+            StringWriter writer = new StringWriter();
+            Console.SetOut(writer);
+            try
+            {
+                Assert.Equal(0, command.Execute(context));
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+
+            Assert.Contains("overview.status=suppressed", writer.ToString());
+            command.Bind(BrataDex.Cli.RawArguments.Parse(new[] { "print-ready-overview", "--input-path", Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")) }));
+            Assert.Throws<BrataDex.Status.OperatorDataException>(() => command.Execute(context));
+        }
+}
 }

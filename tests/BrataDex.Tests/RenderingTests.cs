@@ -99,7 +99,7 @@ namespace BrataDex.Tests
                     File.SetLastWriteTimeUtc(target, DateTime.UtcNow.AddMinutes(-10));
                 }
 
-                PrintReadyRebuildResult first = new PrintReadyRebuilder(null).Execute(folder, false);
+                string first = RebuildThroughTheCommand(folder);
                 List<string> written = new List<string>();
                 foreach (string path in Directory.GetFiles(Path.Combine(folder, "print-ready")))
                 {
@@ -108,12 +108,12 @@ namespace BrataDex.Tests
 
                 written.Sort(StringComparer.Ordinal);
                 Assert.Equal(new[] { "CM_MALFORMED_INTERN.pdf", "CM_TWO_CASES_11-1234567.pdf", "KB_MALFORMED_INTERN.pdf", "KB_TWO_CASES_11-1234567.pdf", "KB_TWO_CASES_11-7654321.pdf" }, written);
-                Assert.Equal("completed-with-fallbacks", first.Status);
-                Assert.Equal(2, first.FallbackFileCount);
+                Assert.Contains("rebuild.status=completed-with-fallbacks", first);
+                Assert.Contains("rebuild.fallbackFileCount=2", first);
 
-                PrintReadyRebuildResult second = new PrintReadyRebuilder(null).Execute(folder, false);
-                Assert.Equal(5, second.UnchangedFileCount);
-                Assert.Equal(0, second.RebuiltFileCount);
+                string second = RebuildThroughTheCommand(folder);
+                Assert.Contains("rebuild.unchangedFileCount=5", second);
+                Assert.Contains("rebuild.rebuiltFileCount=0", second);
             }
             finally
             {
@@ -167,7 +167,7 @@ namespace BrataDex.Tests
         }
 
         /// <summary>shared/samples, found upward from the test assembly (CI puts shared/ beside the clone).</summary>
-        private static string SamplesDirectory()
+        internal static string SamplesDirectory()
         {
             for (DirectoryInfo dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
             {
@@ -180,5 +180,25 @@ namespace BrataDex.Tests
 
             throw new DirectoryNotFoundException("shared/samples not found above " + AppDomain.CurrentDomain.BaseDirectory);
         }
-    }
+
+        /// <summary>Job 14 as the program starts it: the registry's command, bound and executed.</summary>
+        private static string RebuildThroughTheCommand(string folder)
+        {
+            BrataDex.Cli.ICommand command = new BrataDex.Cli.CommandRegistry().Resolve("rebuild-print-ready");
+            command.Bind(BrataDex.Cli.RawArguments.Parse(new[] { "rebuild-print-ready", "--input-path", folder }));
+            System.IO.StringWriter output = new System.IO.StringWriter();
+            System.IO.TextWriter original = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                Assert.Equal(0, command.Execute(new BrataDex.Cli.CommandContext(null, null, new BrataDex.Logging.Logger(Path.Combine(folder, "..", Path.GetFileName(folder) + ".log")), "t")));
+            }
+            finally
+            {
+                Console.SetOut(original);
+            }
+
+            return output.ToString();
+        }
+}
 }

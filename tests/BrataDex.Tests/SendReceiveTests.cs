@@ -47,7 +47,7 @@ namespace BrataDex.Tests
             byte[] request = Encoding.UTF8.GetBytes("<meldung>1</meldung>");
             File.WriteAllBytes(input, request);
 
-            SendCliCommand command = new SendCliCommand();
+            ICommand command = new CommandRegistry().Resolve("send");
             command.Bind(RawArguments.Parse(new string[] { "send", "--input-path", input, "--archive-and-delete" }));
             CommandContext context = new CommandContext(settings, new CredentialStore(settings), NewLogger(), "test");
 
