@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -132,12 +131,7 @@ namespace BrataDex.Gui
         private static string PathFor(string folder, string suffix)
         {
             string normal = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).ToUpperInvariant();
-            StringBuilder key = new StringBuilder();
-            using (SHA256 sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(normal));
-                for (int i = 0; i < 8; i++) { key.Append(hash[i].ToString("x2")); }
-            }
+            string key = Security.HashHelper.ComputeSha256Hex(Encoding.UTF8.GetBytes(normal)).Substring(0, 16);
             return Path.Combine(Path.GetTempPath(), "bratadex-overview-" + key + suffix);
         }
 

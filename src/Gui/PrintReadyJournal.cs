@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using BrataDex.Commands;
@@ -84,7 +83,8 @@ namespace BrataDex.Gui
 
         private static bool Fold(Dictionary<string, JournalState> states, string line)
         {
-            Dictionary<string, string> record = FlatJson.Parse(line);
+            // One flat JSON object a line, in the same format as the workflow state files.
+            Dictionary<string, string> record = Commands.ConfirmationWorkflowStateStore.ParseRecord(line);
             string file;
             string action;
             if (record == null || !record.TryGetValue("file", out file) || file.Length == 0
@@ -140,12 +140,14 @@ namespace BrataDex.Gui
             for (int i = 0; i < entries.Count; i++)
             {
                 if (i > 0) { text.Append('\n'); }
-                text.Append("{\"at\":").Append(FlatJson.Quote(at))
-                    .Append(",\"action\":").Append(FlatJson.Quote(action))
-                    .Append(",\"file\":").Append(FlatJson.Quote(entries[i].FileName))
-                    .Append(",\"sha256\":").Append(FlatJson.Quote(HashOf(entries[i].PdfPath)))
-                    .Append(",\"by\":").Append(FlatJson.Quote(Environment.UserName))
-                    .Append('}');
+                text.Append(Commands.ConfirmationWorkflowStateStore.FormatRecord(new List<KeyValuePair<string, string>>
+                {
+                    new KeyValuePair<string, string>("at", at),
+                    new KeyValuePair<string, string>("action", action),
+                    new KeyValuePair<string, string>("file", entries[i].FileName),
+                    new KeyValuePair<string, string>("sha256", HashOf(entries[i].PdfPath)),
+                    new KeyValuePair<string, string>("by", Environment.UserName),
+                }));
             }
             for (int attempt = 1; ; attempt++)
             {
@@ -171,98 +173,11 @@ namespace BrataDex.Gui
         {
             try
             {
-                using (FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
-                using (SHA256 sha = SHA256.Create())
-                {
-                    byte[] hash = sha.ComputeHash(stream);
-                    StringBuilder hex = new StringBuilder(hash.Length * 2);
-                    for (int i = 0; i < hash.Length; i++) { hex.Append(hash[i].ToString("x2", CultureInfo.InvariantCulture)); }
-                    return hex.ToString();
-                }
+                return Security.HashHelper.ComputeSha256Hex(File.ReadAllBytes(path));
             }
             catch (Exception)
             {
                 return string.Empty;
-            }
-        }
-
-        /// <summary>The journal's line format: one flat JSON object of string values.</summary>
-        private static class FlatJson
-        {
-            public static string Quote(string value)
-            {
-                StringBuilder quoted = new StringBuilder("\"");
-                foreach (char c in value ?? string.Empty)
-                {
-                    if (c == '"' || c == '\\') { quoted.Append('\\').Append(c); }
-                    else if (c < ' ') { quoted.Append("\\u").Append(((int)c).ToString("x4", CultureInfo.InvariantCulture)); }
-                    else { quoted.Append(c); }
-                }
-                return quoted.Append('"').ToString();
-            }
-
-            /// <summary>Null for anything that is not a flat object of string values.</summary>
-            public static Dictionary<string, string> Parse(string line)
-            {
-                Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.Ordinal);
-                int i = 0;
-                if (!Expect(line, ref i, '{')) { return null; }
-                if (Expect(line, ref i, '}')) { return End(line, i) ? values : null; }
-                while (true)
-                {
-                    string key;
-                    string value;
-                    if (!ReadString(line, ref i, out key) || !Expect(line, ref i, ':') || !ReadString(line, ref i, out value))
-                    {
-                        return null;
-                    }
-                    values[key] = value;
-                    if (Expect(line, ref i, ',')) { continue; }
-                    return Expect(line, ref i, '}') && End(line, i) ? values : null;
-                }
-            }
-
-            private static bool End(string line, int i)
-            {
-                return line.Substring(i).Trim().Length == 0;
-            }
-
-            private static bool Expect(string line, ref int i, char wanted)
-            {
-                while (i < line.Length && char.IsWhiteSpace(line[i])) { i++; }
-                if (i < line.Length && line[i] == wanted) { i++; return true; }
-                return false;
-            }
-
-            private static bool ReadString(string line, ref int i, out string value)
-            {
-                value = null;
-                if (!Expect(line, ref i, '"')) { return false; }
-                StringBuilder text = new StringBuilder();
-                while (i < line.Length)
-                {
-                    char c = line[i++];
-                    if (c == '"') { value = text.ToString(); return true; }
-                    if (c != '\\') { text.Append(c); continue; }
-                    if (i >= line.Length) { return false; }
-                    char escape = line[i++];
-                    switch (escape)
-                    {
-                        case 'n': text.Append('\n'); break;
-                        case 'r': text.Append('\r'); break;
-                        case 't': text.Append('\t'); break;
-                        case 'b': text.Append('\b'); break;
-                        case 'f': text.Append('\f'); break;
-                        case 'u':
-                            int code;
-                            if (i + 4 > line.Length || !int.TryParse(line.Substring(i, 4), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out code)) { return false; }
-                            text.Append((char)code);
-                            i += 4;
-                            break;
-                        default: text.Append(escape); break;
-                    }
-                }
-                return false;
             }
         }
     }
