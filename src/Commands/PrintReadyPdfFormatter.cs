@@ -69,6 +69,13 @@ namespace BrataDex.Commands
             }
 
             isLikelyText = true;
+            return BuildDocument(BuildTextSheets(payload, header));
+        }
+
+        // The sheets of a text payload; ReceivedFilePrintService draws these same sheets, so a
+        // printed copy matches the PDF.
+        internal static IList<string[]> BuildTextSheets(byte[] payload, IList<string> header)
+        {
             int preambleLength;
             Encoding encoding = PrinterPageBreakFormatter.DetectEncoding(payload, out preambleLength);
             string text = PrinterPageBreakFormatter
@@ -77,7 +84,7 @@ namespace BrataDex.Commands
                     : encoding.GetString(payload, preambleLength, payload.Length - preambleLength))
                 .Replace("\r\n", "\n")
                 .Replace('\r', '\n');
-            return BuildDocument(BuildSheets(text.Split('\f'), header));
+            return BuildSheets(text.Split('\f'), header);
         }
 
         // Header lines wrapped to the line length, followed by a blank
@@ -97,8 +104,7 @@ namespace BrataDex.Commands
         // Paginates every logical page into sheets of at most
         // MaxLinesPerPage lines, with the header repeated on each sheet.
         // `header` must be smaller than the sheet.
-        // ReceivedFilePrintService draws these same sheets, so a printed copy matches the PDF.
-        internal static IList<string[]> BuildSheets(string[] logicalPages, IList<string> header)
+        private static IList<string[]> BuildSheets(string[] logicalPages, IList<string> header)
         {
             List<string[]> sheets = new List<string[]>();
             // A header of MaxLinesPerPage lines or more leaves contentPerSheet at zero or less,

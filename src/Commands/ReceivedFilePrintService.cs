@@ -523,15 +523,7 @@ namespace BrataDex.Commands
         /// <summary>Pages text as PrintReadyPdfFormatter.Build does, so the sheets match its PDF.</summary>
         private static IList<string[]> BuildTextSheets(byte[] payload, string sheetHeader)
         {
-            int preambleLength;
-            Encoding encoding = PrinterPageBreakFormatter.DetectEncoding(payload, out preambleLength);
-            string text = PrinterPageBreakFormatter
-                .NormalizeText(payload.Length <= preambleLength
-                    ? string.Empty
-                    : encoding.GetString(payload, preambleLength, payload.Length - preambleLength))
-                .Replace("\r\n", "\n")
-                .Replace('\r', '\n');
-            return PrintReadyPdfFormatter.BuildSheets(text.Split('\f'), PrintReadyPdfFormatter.BuildHeader(sheetHeader));
+            return PrintReadyPdfFormatter.BuildTextSheets(payload, PrintReadyPdfFormatter.BuildHeader(sheetHeader));
         }
 
         private static bool SameBytes(byte[] left, byte[] right)
