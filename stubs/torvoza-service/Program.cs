@@ -4,6 +4,7 @@
 // certificate for the test host, and then serves senden, ruecksendungenAuflisten and empfangen.
 // Each accepted file gets a protocol number and is kept in <data>/received; a confirmation reply
 // mdb_<protocol>.xml is put on the reply list; files dropped into <data>/inbox are listed too.
+// A file whose content it already received is refused as a duplicate (405), as the service does.
 // Start it with start.sh beside this file.
 using System;
 using System.Collections.Generic;
@@ -322,6 +323,7 @@ namespace TorvozaStandIn
         private readonly HashSet<string> usedNonces = new HashSet<string>(StringComparer.Ordinal);
         private readonly List<Reply> replies = new List<Reply>();
         private readonly Dictionary<string, Reply> inboxReplies = new Dictionary<string, Reply>(StringComparer.Ordinal);
+        private readonly HashSet<string> receivedContents = new HashSet<string>(StringComparer.Ordinal);
         private long nextProtocol;
 
         public Service(string dataDirectory, IEnumerable<string> keys)
@@ -459,6 +461,13 @@ namespace TorvozaStandIn
             if (attachment == null || attachment.Body.Length == 0)
             {
                 return ServiceReply.Status("senden", "403", "Datei nicht verarbeitet: keine Datei im Anhang cid:" + cid + ".");
+            }
+
+            // A resent file gets no protocol number and no confirmation.
+            if (!receivedContents.Add(Program.Hex(Program.Md5Of(attachment.Body))))
+            {
+                Console.WriteLine("event=request operation=senden status=405 dateiName=" + fileName + ".");
+                return ServiceReply.Status("senden", "405", "Datei ist Duplikat.");
             }
 
             long protocol = nextProtocol++;

@@ -63,6 +63,26 @@ namespace BrataDex.Tests
         }
 
         [Fact]
+        public void ResentContentIsRefusedAsDuplicateWithTheDeleteOfferAndTheInputKept()
+        {
+            string first = Path.Combine(folder, "a.xml");
+            File.WriteAllText(first, "<meldung>" + Guid.NewGuid().ToString("N") + "</meldung>");
+            string copy = Path.Combine(folder, "b.xml");
+            File.Copy(first, copy);
+            string stdout;
+            Assert.Equal(0, Run(NewContext(null), out stdout, "send", "--input-path", first));
+
+            CommandContext context = NewContext(null);
+            int exitCode = Run(context, out stdout, "send", "--input-path", copy, "--offer-delete-on-rejection");
+
+            Assert.Equal(1, exitCode);
+            Assert.Contains("status=405", stdout);
+            Assert.Contains("send.deleteDecisionOffered=true", stdout);
+            Assert.Equal(ReportKind.Duplicate, context.Report.Kind);
+            Assert.True(File.Exists(copy));
+        }
+
+        [Fact]
         public void ListPrintsOneLinePerReplyWaitingAtTheService()
         {
             string name = DropIntoInbox("OTHER.txt");
