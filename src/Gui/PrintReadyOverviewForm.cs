@@ -1266,6 +1266,20 @@ namespace BrataDex.Gui {
 
         private bool TryStart(ProcessStartInfo startInfo) {
             try {
+                // Mono's shell execute runs a document as a program, and there is no explorer.exe:
+                // xdg-open hands the document, or the folder Explorer would show, to the desktop.
+                if (DetachedProcessLauncher.IsMono()) {
+                    string target = startInfo.FileName != "explorer.exe" ? startInfo.FileName
+                        : startInfo.Arguments.StartsWith("/select,", StringComparison.Ordinal)
+                            ? Path.GetDirectoryName(startInfo.Arguments.Substring(8).Trim('"')) : startInfo.Arguments.Trim('"');
+                    using (Process opener = Process.Start(new ProcessStartInfo("xdg-open", "\"" + target + "\"") { UseShellExecute = false })) {
+                        // xdg-open gives up at once when nothing opens the file; a viewer it starts keeps it running.
+                        if (opener.WaitForExit(1500) && opener.ExitCode != 0) {
+                            throw new InvalidOperationException("xdg-open exit code " + opener.ExitCode);
+                        }
+                    }
+                    return true;
+                }
                 // The process handle is released at once. The window neither waits for nor tracks
                 // the started program.
                 using (Process.Start(startInfo)) {

@@ -74,7 +74,7 @@ namespace BrataDex.Notifications
 
 		private static bool createProcessMissing;
 
-		private static bool IsMono()
+		internal static bool IsMono()
 		{
 			return Type.GetType("Mono.Runtime") != null;
 		}
