@@ -163,6 +163,8 @@ namespace BrataDex
                 Console.Error.WriteLine(advisory.Advice.ConsoleMessage);
                 OperatorReport failure = OperatorReport.Failure(operation, advisory.Advice);
                 bool finalVisible = UserNotifier.Show(settings, failure, logger, correlationId, silent);
+                // A failed run fetched nothing it can list, so a list left by an earlier run goes.
+                ReceivedFileListFile.Write(requestedResultFile, null, logger);
                 ResultFileWriter.Write(requestedResultFile, operation, failure.Kind, 1,
                     OperatorMessageComposer.Build(failure, logger == null ? string.Empty : logger.LogFilePath, correlationId),
                     string.Empty, correlationId, finalVisible, logger);
@@ -178,6 +180,7 @@ namespace BrataDex
                 Console.Error.WriteLine(usage.Message);
                 PrintUsage();
                 bool finalVisible = UserNotifier.ShowUsageError(settings, logger, correlationId);
+                ReceivedFileListFile.Write(requestedResultFile, null, logger);
                 ResultFileWriter.WriteFailure(requestedResultFile, 2,
                     OperatorMessageComposer.BuildUsageError(logger == null ? string.Empty : logger.LogFilePath, correlationId),
                     correlationId, finalVisible, logger, false);
@@ -196,6 +199,7 @@ namespace BrataDex
                 Console.Error.WriteLine(advice.ConsoleMessage);
                 OperatorReport failure = OperatorReport.Failure(operation, advice);
                 bool finalVisible = UserNotifier.Show(settings, failure, logger, correlationId, silent);
+                ReceivedFileListFile.Write(requestedResultFile, null, logger);
                 ResultFileWriter.Write(requestedResultFile, operation, failure.Kind, 1,
                     OperatorMessageComposer.Build(failure, logger == null ? string.Empty : logger.LogFilePath, correlationId),
                     string.Empty, correlationId, finalVisible, logger);

@@ -100,6 +100,14 @@ namespace BrataDex.Commands
                 return true;
             }
 
+            // UTF-16 text has a zero byte beside every ASCII character, so its byte-order mark
+            // alone marks it as text.
+            int preambleLength;
+            if (DetectEncoding(payload, out preambleLength) is UnicodeEncoding)
+            {
+                return true;
+            }
+
             // Only the first 4096 bytes are checked. A NUL anywhere in them marks the payload as
             // binary.
             int sampleLength = payload.Length > 4096 ? 4096 : payload.Length;

@@ -180,6 +180,8 @@ namespace BrataDex.Commands
                 if (pass.ListStatus != null)
                 {
                     listStatus = pass.ListStatus;
+                    // A list answer in a later pass outdates a transport error of an earlier one.
+                    listTransportError = null;
                 }
 
                 if (pass.OutcomeUnknown != OutcomeUnknownReason.None)

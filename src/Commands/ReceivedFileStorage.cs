@@ -112,6 +112,12 @@ namespace BrataDex.Commands
         {
             List<string> candidates = new List<string>();
             AddCandidate(candidates, targetDirectory);
+            if (candidates.Count == 0 && !string.IsNullOrEmpty(targetDirectory))
+            {
+                // A configured directory that GetFullPath rejects keeps index 0, so its failure is
+                // logged and a fallback that takes the reply counts as outside the output folder.
+                candidates.Add(targetDirectory);
+            }
             if (logger != null && !string.IsNullOrEmpty(logger.LogFilePath))
             {
                 // The log folder is used only when a log file path is set; GetDirectoryName can

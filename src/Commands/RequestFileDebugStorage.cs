@@ -46,17 +46,25 @@ namespace BrataDex.Commands
                     ? timestamp + "-" + baseName + extension
                     : timestamp + "-" + baseName + "-" + duplicate.ToString() + extension;
                 string path = Path.Combine(directory, name);
+                bool created = false;
                 try
                 {
                     // CreateNew fails if the name exists, which drives the numbered retry.
                     using (FileStream stream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                     {
+                        created = true;
                         stream.Write(content, 0, content.Length);
                     }
                     return path;
                 }
                 catch (IOException)
                 {
+                    // Only a name that is already taken is retried; a failed write or an error with
+                    // no file present, such as a full disk or a too-long name, is passed on.
+                    if (created || !File.Exists(path))
+                    {
+                        throw;
+                    }
                     duplicate++;
                 }
             }

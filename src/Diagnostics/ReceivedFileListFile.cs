@@ -19,9 +19,8 @@ namespace BrataDex.Diagnostics
 
         public static void Write(string resultFilePath, IList<string> filePaths, Logger logger)
         {
-            // No result path, or nothing to list, means no list file is written at all; any list
-            // from an earlier run is left as it is.
-            if (string.IsNullOrEmpty(resultFilePath) || filePaths == null || filePaths.Count == 0)
+            // No result path means no list file is written at all.
+            if (string.IsNullOrEmpty(resultFilePath))
             {
                 return;
             }
@@ -33,7 +32,7 @@ namespace BrataDex.Diagnostics
                 StringBuilder content = new StringBuilder();
                 int index;
 
-                for (index = 0; index < filePaths.Count; index++)
+                for (index = 0; filePaths != null && index < filePaths.Count; index++)
                 {
                     if (!string.IsNullOrEmpty(filePaths[index]))
                     {
@@ -42,9 +41,14 @@ namespace BrataDex.Diagnostics
                     }
                 }
 
-                // Every entry was null or empty, so no empty list file is created.
+                // Nothing to list, or every entry was null or empty: no empty list file is created,
+                // and a list from an earlier run is removed so it is not read as this run's.
                 if (content.Length == 0)
                 {
+                    if (File.Exists(listPath))
+                    {
+                        File.Delete(listPath);
+                    }
                     return;
                 }
 
@@ -55,10 +59,14 @@ namespace BrataDex.Diagnostics
                     Directory.CreateDirectory(directory);
                 }
 
-                byte[] bytes = new UTF8Encoding(true).GetBytes(content.ToString());
+                UTF8Encoding encoding = new UTF8Encoding(true);
+                byte[] bytes = encoding.GetBytes(content.ToString());
+                // GetBytes leaves the byte order mark out, so it is written first.
+                byte[] preamble = encoding.GetPreamble();
 
                 using (FileStream stream = new FileStream(listPath, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
+                    stream.Write(preamble, 0, preamble.Length);
                     stream.Write(bytes, 0, bytes.Length);
                     stream.Flush(true);
                 }

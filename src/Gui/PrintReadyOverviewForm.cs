@@ -56,6 +56,9 @@ namespace BrataDex.Gui {
         private bool searchPending;
         private bool showingSearchColumns;
         private bool selectFirstHighlight;
+        // One bold font per list, shared by every highlighted row and released with the window.
+        private Font boldGroupFont;
+        private Font boldFileFont;
         private EventWaitHandle refreshSignal;
         private RegisteredWaitHandle signalRegistration;
 
@@ -376,8 +379,9 @@ namespace BrataDex.Gui {
                 WindowAttention.BringToForeground(Handle);
             }
             // The first highlighted group is selected after the next read only if this request
-            // brought new files. Otherwise the user's selection is kept.
-            selectFirstHighlight = next != null && next.HighlightFiles.Count > 0;
+            // brought new files, or the first read has not yet done so. Otherwise the user's
+            // selection is kept.
+            selectFirstHighlight |= next != null && next.HighlightFiles.Count > 0;
             StartRefresh();
         }
 
@@ -398,6 +402,11 @@ namespace BrataDex.Gui {
         }
 
         private void OnWorkerCompleted(object sender, RunWorkerCompletedEventArgs e) {
+            // A read can finish after the form is disposed, like a search; then nothing is applied
+            // and no further read or search is started.
+            if (IsDisposed) {
+                return;
+            }
             refreshButton.Enabled = true;
             // Set on failure too, so a folder that cannot be read is not retried on every
             // activation but only after another 15 seconds.
@@ -622,7 +631,7 @@ namespace BrataDex.Gui {
                 if (ContainsHighlighted(group)) {
                     // The files of the newest run are found without scrolling
                     // through everything.
-                    item.Font = new Font(groupList.Font, FontStyle.Bold);
+                    item.Font = boldGroupFont ?? (boldGroupFont = new Font(groupList.Font, FontStyle.Bold));
                 }
                 // A dash, not 0, for groups whose files cannot be marked. An open count would mean
                 // nothing there.
@@ -704,7 +713,7 @@ namespace BrataDex.Gui {
                 item.SubItems.Add(groups[i].Hits.Count.ToString());
                 item.Tag = groups[i];
                 if (groups[i].ContainsHighlighted(this)) {
-                    item.Font = new Font(groupList.Font, FontStyle.Bold);
+                    item.Font = boldGroupFont ?? (boldGroupFont = new Font(groupList.Font, FontStyle.Bold));
                 }
                 groupList.Items.Add(item);
                 if (string.Equals(groups[i].Key, selectedKey, StringComparison.Ordinal)) {
@@ -756,7 +765,7 @@ namespace BrataDex.Gui {
                     item.Tag = entry;
                     item.Selected = selected.Contains(entry.FileName);
                     if (IsHighlighted(entry)) {
-                        item.Font = new Font(fileList.Font, FontStyle.Bold);
+                        item.Font = boldFileFont ?? (boldFileFont = new Font(fileList.Font, FontStyle.Bold));
                     }
                     fileList.Items.Add(item);
                 }
@@ -814,7 +823,7 @@ namespace BrataDex.Gui {
                     item.Tag = entry;
                     item.Selected = selected.Contains(entry.FileName);
                     if (IsHighlighted(entry)) {
-                        item.Font = new Font(fileList.Font, FontStyle.Bold);
+                        item.Font = boldFileFont ?? (boldFileFont = new Font(fileList.Font, FontStyle.Bold));
                     }
                     fileList.Items.Add(item);
                 }
@@ -1308,6 +1317,13 @@ namespace BrataDex.Gui {
                 searchDelay.Dispose();
             }
             base.Dispose(disposing);
+            // Released after the lists that show them are gone.
+            if (disposing && boldGroupFont != null) {
+                boldGroupFont.Dispose();
+            }
+            if (disposing && boldFileFont != null) {
+                boldFileFont.Dispose();
+            }
         }
 
         private sealed class SearchRequest {

@@ -53,8 +53,13 @@ namespace BrataDex.Soap
             // written to disk.
             File.WriteAllText(envelopePath, Logger.MaskSensitiveData(logEnvelope), Encoding.UTF8);
             // A null payload still produces an empty body file, so every capture holds the same
-            // three files.
-            File.WriteAllBytes(bodyPath, payload ?? new byte[0]);
+            // three files. The body carries the envelope's UTF-8 bytes unchanged, so that stretch
+            // is swapped for the masked envelope; ISO-8859-1 maps every byte to one character and
+            // back, so the attachment's bytes stay as they were.
+            Encoding bytesAsText = Encoding.GetEncoding(28591);
+            string plainEnvelope = bytesAsText.GetString(Encoding.UTF8.GetBytes(logEnvelope));
+            string maskedEnvelope = bytesAsText.GetString(Encoding.UTF8.GetBytes(Logger.MaskSensitiveData(logEnvelope)));
+            File.WriteAllBytes(bodyPath, bytesAsText.GetBytes(bytesAsText.GetString(payload ?? new byte[0]).Replace(plainEnvelope, maskedEnvelope)));
 
             logger.Info("local capture stored at " + runDirectory + ".");
 

@@ -26,6 +26,8 @@ namespace BrataDex.Tests
         {
             string replies = ReplyFolder();
             string preview = Path.Combine(Path.GetDirectoryName(replies), "preview");
+            // UTF-16 text has a zero byte beside each ASCII character; its byte-order mark makes it text.
+            File.WriteAllBytes(Path.Combine(replies, "UTF16.txt"), Encoding.Unicode.GetBytes("\uFEFFSeite 1\r\n*** Wechsel\r\nSeite 2\r\n"));
 
             int exitCode = DryRun(replies, preview);
 
@@ -39,12 +41,13 @@ namespace BrataDex.Tests
             Assert.Equal(new string[]
             {
                 "CM_MALFORMED_INTERN.pdf", "CM_TWO_CASES_11-1234567.pdf", "KB_MALFORMED_INTERN.pdf",
-                "KB_TWO_CASES_11-1234567.pdf", "KB_TWO_CASES_11-7654321.pdf", "OTHER.txt",
+                "KB_TWO_CASES_11-1234567.pdf", "KB_TWO_CASES_11-7654321.pdf", "OTHER.txt", "UTF16.txt",
             }, written.ToArray());
             // The text copy has its "***" marker turned into a page break.
             string text = File.ReadAllText(Path.Combine(preview, "OTHER.txt"));
             Assert.Contains("\f", text);
             Assert.DoesNotContain("***", text);
+            Assert.Equal("\uFEFFSeite 1\r\n\fSeite 2\r\n", Encoding.Unicode.GetString(File.ReadAllBytes(Path.Combine(preview, "UTF16.txt"))));
         }
 
         [Fact]

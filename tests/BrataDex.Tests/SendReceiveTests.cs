@@ -62,11 +62,26 @@ namespace BrataDex.Tests
                 Assert.True(File.Exists(Path.Combine(captures[0], name)), name);
             }
             Assert.DoesNotContain("geheim", File.ReadAllText(Path.Combine(captures[0], "soap-envelope.xml")));
+            // The body holds the same envelope, masked too, and the request bytes as they are.
+            string body = File.ReadAllText(Path.Combine(captures[0], "request-body.bin"));
+            Assert.DoesNotContain("geheim", body);
+            Assert.Contains("<meldung>1</meldung>", body);
             string[] archived = Directory.GetFiles(Path.Combine(output, "sent-files"), "meldung-*.xml");
             Assert.Single(archived);
             Assert.Equal(request, File.ReadAllBytes(archived[0]));
             string answer = Path.ChangeExtension(archived[0], null) + ".answer.txt";
             Assert.Contains("local-capture", File.ReadAllText(answer));
+
+            // A debug copy whose name is too long for the file system is given up, not retried
+            // without end; the send goes on.
+            string longInput = Path.Combine(folder, new string('m', 233) + ".xml");
+            File.WriteAllBytes(longInput, request);
+            ICommand debugSend = new CommandRegistry().Resolve("send");
+            debugSend.Bind(RawArguments.Parse(new string[] { "send", "--input-path", longInput, "--debug-save-request-copy" }));
+            CommandContext debugContext = new CommandContext(settings, new CredentialStore(settings), NewLogger(), "test");
+            System.Threading.Tasks.Task<int> run = System.Threading.Tasks.Task.Run(() => debugSend.Execute(debugContext));
+            Assert.True(run.Wait(30000), "send hung on its debug copy");
+            Assert.Equal(0, run.Result);
         }
 
         [Fact]

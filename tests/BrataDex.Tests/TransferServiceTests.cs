@@ -11,6 +11,7 @@ using System.Text;
 using BrataDex.Cli;
 using BrataDex.Configuration;
 using BrataDex.Credentials;
+using BrataDex.Diagnostics;
 using BrataDex.Logging;
 using BrataDex.Soap;
 using BrataDex.Status;
@@ -120,11 +121,19 @@ namespace BrataDex.Tests
             Assert.Contains(first.ReceivedFilePaths, p => Path.GetFileName(p) == name);
             Assert.Equal(first.ReceivedFilePaths.Count, first.ReceivedFilePaths.Distinct().Count());
             Assert.True(File.Exists(Path.Combine(folder, "out", "receive-all-state.jsonl")));
+            // With --result-file the program lists the fetched files beside it, UTF-8 with its byte order mark.
+            string resultFile = Path.Combine(folder, "r.txt");
+            ReceivedFileListFile.Write(resultFile, first.ReceivedFilePaths, null);
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(ReceivedFileListFile.PathFor(resultFile)).Take(3).ToArray());
 
             CommandContext second = NewContext(null);
             Assert.Equal(0, Run(second, out stdout, "receive-all"));
             Assert.Empty(second.ReceivedFilePaths ?? new string[0]);
             Assert.Equal(ReportKind.Nothing, second.Report.Kind);
+            // The second run's list is empty; the first run's files are not handed on as its own.
+            ReceivedFileListFile.Write(resultFile, second.ReceivedFilePaths, null);
+            int missing;
+            Assert.Empty(ReceivedFileListFile.Read(resultFile, out missing));
         }
 
         [Fact]
