@@ -1,7 +1,7 @@
 namespace BrataDex.Rendering
 {
     /// <summary>
-    /// Kind of a balance print draw operation (plans/2026-07-03.md, Part 34.5.2).
+    /// Kind of a layout draw operation.
     /// </summary>
     internal enum DrawOpKind
     {
@@ -11,7 +11,7 @@ namespace BrataDex.Rendering
         /// <summary>A horizontal rule within its box.</summary>
         Rule,
 
-        /// <summary>A filled rectangle within its box, for example the totals bar.</summary>
+        /// <summary>A filled rectangle within its box, for example a section bar.</summary>
         Fill,
     }
 }

@@ -1,7 +1,7 @@
 namespace BrataDex.Rendering
 {
     /// <summary>
-    /// Font weight of a balance print draw operation (plans/2026-07-03.md, Part 34.5.2).
+    /// Font weight of a layout draw operation.
     /// </summary>
     internal enum LayoutFont
     {
@@ -10,21 +10,20 @@ namespace BrataDex.Rendering
     }
 
     /// <summary>
-    /// Kind of a reply detected for advanced printing (plans/2026-05-26.md, Part 20.13).
+    /// Kind of a reply detected for printing.
     /// </summary>
     internal enum ReplyContentKind
     {
         /// <summary>Any other reply content; normal content selection applies.</summary>
         Other,
 
-        /// <summary>Register message (plans/2026-05-20.md, Part 19).</summary>
+        /// <summary>Notice (Mitteilung), recognised by its file name.</summary>
         Notice,
 
-        /// <summary>Sick-leave certificate (KGES, plans/2026-06-28.md); printed with Kges blanks.</summary>
+        /// <summary>Sick-leave certificate (KB file).</summary>
         SickLeaveCertificate,
 
-        /// <summary>Pre-accounting clearing list ("Verrechnungsliste");
-        /// printed in portrait with a clearly visible watermark (plans/2026-07-04.md, Part 40.1).</summary>
+        /// <summary>Clearing case list (dialogfallListe).</summary>
         ClearingList,
     }
 }
