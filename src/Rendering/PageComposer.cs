@@ -124,7 +124,7 @@ namespace BrataDex.Rendering
             string badgeFolded = this.Fold(badge);
             if (badgeFolded.Length > 0)
             {
-                badgeWidth = StandardFontMetrics.Measure(LayoutFont.Bold, 9.5f, badgeFolded) + 10f;
+                badgeWidth = StandardFontMetrics.Measure(LayoutFont.Bold, BodySize, badgeFolded) + 10f;
             }
 
             IList<string> titleLines = this.Wrap(title, LayoutFont.Bold, TitleSize, ContentWidth - badgeWidth - 12f);

@@ -54,7 +54,7 @@ namespace BrataDex.Rendering
                 byte[] content = BuildContentStream(pages[p]);
 
                 offsets[pageObject] = output.Length;
-                WriteAscii(output, pageObject.ToString() + " 0 obj\n<< /Type /Page /Parent " + PagesObjectNumber.ToString() + " 0 R /MediaBox [0 0 " + Num(595f) + " " + Num(842f) + "] /Resources << /Font << /F1 " + RegularFontObjectNumber.ToString() + " 0 R /F2 " + BoldFontObjectNumber.ToString() + " 0 R >> >> /Contents " + contentObject.ToString() + " 0 R >>\nendobj\n");
+                WriteAscii(output, pageObject.ToString() + " 0 obj\n<< /Type /Page /Parent " + PagesObjectNumber.ToString() + " 0 R /MediaBox [0 0 " + Num(LayoutDocument.PageWidth) + " " + Num(LayoutDocument.PageHeight) + "] /Resources << /Font << /F1 " + RegularFontObjectNumber.ToString() + " 0 R /F2 " + BoldFontObjectNumber.ToString() + " 0 R >> >> /Contents " + contentObject.ToString() + " 0 R >>\nendobj\n");
 
                 offsets[contentObject] = output.Length;
                 WriteAscii(output, contentObject.ToString() + " 0 obj\n<< /Length " + Int(content.Length) + " >>\nstream\n");
@@ -85,15 +85,15 @@ namespace BrataDex.Rendering
                 switch (op.Kind)
                 {
                     case DrawOpKind.Fill:
-                        stream.Append(Num(op.Gray)).Append(" g ").Append(Num(op.X)).Append(' ').Append(Num(842f - op.Y - op.Height)).Append(' ').Append(Num(op.Width)).Append(' ').Append(Num(op.Height)).Append(" re f\n");
+                        stream.Append(Num(op.Gray)).Append(" g ").Append(Num(op.X)).Append(' ').Append(Num(LayoutDocument.PageHeight - op.Y - op.Height)).Append(' ').Append(Num(op.Width)).Append(' ').Append(Num(op.Height)).Append(" re f\n");
                         break;
                     case DrawOpKind.Rule:
-                        stream.Append(Num(op.Gray)).Append(" G ").Append(Num(op.Size)).Append(" w ").Append(Num(op.X)).Append(' ').Append(Num(842f - op.Y)).Append(" m ").Append(Num(op.X + op.Width)).Append(' ').Append(Num(842f - op.Y)).Append(" l S\n");
+                        stream.Append(Num(op.Gray)).Append(" G ").Append(Num(op.Size)).Append(" w ").Append(Num(op.X)).Append(' ').Append(Num(LayoutDocument.PageHeight - op.Y)).Append(" m ").Append(Num(op.X + op.Width)).Append(' ').Append(Num(LayoutDocument.PageHeight - op.Y)).Append(" l S\n");
                         break;
                     case DrawOpKind.Text:
                         if (op.Text.Length != 0)
                         {
-                            stream.Append("BT /").Append(op.Font == LayoutFont.Bold ? "F2 " : "F1 ").Append(Num(op.Size)).Append(" Tf ").Append(Num(op.Gray)).Append(" g ").Append(Num(op.X)).Append(' ').Append(Num(842f - op.Y)).Append(" Td (").Append(EscapeText(op.Text)).Append(") Tj ET\n");
+                            stream.Append("BT /").Append(op.Font == LayoutFont.Bold ? "F2 " : "F1 ").Append(Num(op.Size)).Append(" Tf ").Append(Num(op.Gray)).Append(" g ").Append(Num(op.X)).Append(' ').Append(Num(LayoutDocument.PageHeight - op.Y)).Append(" Td (").Append(EscapeText(op.Text)).Append(") Tj ET\n");
                         }
                         break;
                 }

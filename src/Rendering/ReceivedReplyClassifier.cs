@@ -116,7 +116,7 @@ namespace BrataDex.Rendering
 					// a list that is malformed after its root still counts as a clearing list.
 					if (reader.MoveToContent() != XmlNodeType.Element)
 						return false;
-					return string.Equals(reader.LocalName, "dialogfallListe",
+					return string.Equals(reader.LocalName, ClearingFileParser.RootElementName,
 						StringComparison.Ordinal);
 				}
 			}
