@@ -151,7 +151,7 @@ namespace BrataDex.Rendering
 
             this.cursorY += 6f;
             this.Add(DrawOp.ForRule(MarginLeft, this.cursorY, ContentWidth, 1f, 0.2f));
-            this.cursorY += SectionSize;
+            this.cursorY += 10f;
         }
 
         /// <summary>A top-level heading: a full gray bar with a stronger left accent. The two-argument overload
@@ -200,7 +200,7 @@ namespace BrataDex.Rendering
                 this.cursorY += BodyLeading;
             }
 
-            this.Add(DrawOp.ForRule(MarginLeft + Indent, this.cursorY + 1f, ContentWidth - Indent, SmallGray, 0.7f));
+            this.Add(DrawOp.ForRule(MarginLeft + Indent, this.cursorY + 1f, ContentWidth - Indent, 0.4f, 0.7f));
             this.cursorY += 4f;
         }
 
@@ -271,7 +271,7 @@ namespace BrataDex.Rendering
             float boxHeight = (lines.Count * 11.5f) + 10f;
             this.EnsureSpace(boxHeight + RowGap);
             this.Add(DrawOp.ForFill(boxX, this.cursorY, boxWidth, boxHeight, 0.93f));
-            this.Add(DrawOp.ForFill(boxX, this.cursorY, RowGap, boxHeight, 0.45f));
+            this.Add(DrawOp.ForFill(boxX, this.cursorY, 2.5f, boxHeight, 0.45f));
             for (int i = 0; i < lines.Count; i++)
             {
                 this.Add(DrawOp.ForText(boxX + 5f + 4f, this.cursorY + 5f + LabelSize + (i * 11.5f), LayoutFont.Regular, LabelSize, 0.1f, lines[i]));
@@ -400,7 +400,7 @@ namespace BrataDex.Rendering
             }
 
             string totalText = this.pages.Count.ToString(CultureInfo.InvariantCulture);
-            float labelMaxWidth = ContentWidth - StandardFontMetrics.Measure(LayoutFont.Regular, SmallSize, "Seite " + totalText + " von " + totalText) - TitleSize;
+            float labelMaxWidth = ContentWidth - StandardFontMetrics.Measure(LayoutFont.Regular, SmallSize, "Seite " + totalText + " von " + totalText) - 16f;
             IList<string> footerLabelLines = string.IsNullOrEmpty(this.employerLabel) ? new List<string>() : this.Wrap(this.employerLabel, LayoutFont.Bold, SmallSize, labelMaxWidth);
             List<string> footerLines = new List<string>(this.Wrap("Lesefassung der empfangenen Datei " + this.sourceFileName + " – maßgeblich ist die Originaldatei.", LayoutFont.Regular, SmallSize, labelMaxWidth));
             if (this.substituted)
@@ -484,7 +484,7 @@ namespace BrataDex.Rendering
             {
                 string folded = this.Fold(this.ContinuationHeading);
                 this.currentPage.Ops.Add(DrawOp.ForText(MarginLeft, this.cursorY + LabelSize, LayoutFont.Bold, LabelSize, LabelGray, folded));
-                this.currentPage.Ops.Add(DrawOp.ForRule(MarginLeft, this.cursorY + 13f, ContentWidth, SmallGray, 0.7f));
+                this.currentPage.Ops.Add(DrawOp.ForRule(MarginLeft, this.cursorY + 13f, ContentWidth, 0.4f, 0.7f));
                 this.cursorY += 20f;
             }
         }
