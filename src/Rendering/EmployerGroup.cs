@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace BrataDex.Rendering
 {
-    // One work list where the employer window count and order come from.
+    // One employer's cases; the groups give the readable parts their count and order.
     // Cases without a usable identity form one group with an empty key, so no case disappears.
     internal sealed class EmployerGroup<T>
     {

@@ -35,7 +35,7 @@ namespace BrataDex.Rendering
 
         // Normalizes a Traegercode and BKNr to the employer identity, or returns false when
         // either is not usable: an employer identity is non-empty and leading zeros must not
-        // split the same identity into two windows.
+        // split the same identity into two groups.
         public static bool TryNormalizeKey(string carrierCode, string bknr, out string key)
         {
             string carrier = (carrierCode == null ? String.Empty : carrierCode.Trim()).ToUpperInvariant();
@@ -161,13 +161,13 @@ namespace BrataDex.Rendering
             if (invalidIdentity != null) groups.Add(invalidIdentity);
 
             // Verify throws InvalidOperationException instead of returning a partial partition, so
-            // a broken grouping never reaches the window counts.
+            // a broken grouping never reaches the readable parts.
             Verify(cases, groups, keyOf);
             return groups;
         }
 
         // Checks the partition contract that the case counts rely on: every case is in
-        // exactly one employer window, and a window only holds cases of its own employer.
+        // exactly one employer group, and a group only holds cases of its own employer.
         private static void Verify<T>(
             IList<T> cases,
             IList<EmployerGroup<T>> groups,

@@ -29,8 +29,8 @@ namespace BrataDex.Rendering
             this.Document = document;
         }
 
-        /// <summary>The part token this part was grouped by — the BKNr, or the empty string for the unassigned
-        /// part.</summary>
+        /// <summary>The part token this part was grouped by — the employer key (carrier code and BKNr, e.g.
+        /// <c>11-1234567</c>), or the empty string for the unassigned part.</summary>
         public string Key
         {
             get;
@@ -45,7 +45,7 @@ namespace BrataDex.Rendering
             private set;
         }
 
-        /// <summary>File-name tail appended after the safe filename stem: <c>_&lt;bknr&gt;</c>, or
+        /// <summary>File-name tail appended after the safe filename stem: <c>_&lt;key&gt;</c>, or
         /// <see cref="UnassignedFileNameTail"/> itself (no extra underscore before it) for the unassigned
         /// part.</summary>
         public string FileNameTail
@@ -61,7 +61,7 @@ namespace BrataDex.Rendering
             }
         }
 
-        /// <summary>Log/result token for this part: the BKNr itself, or the bare lowercase word
+        /// <summary>Log/result token for this part: the key itself, or the bare lowercase word
         /// <c>intern</c> for the unassigned part.</summary>
         public string LogToken
         {

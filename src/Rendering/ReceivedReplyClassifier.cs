@@ -51,8 +51,8 @@ namespace BrataDex.Rendering
 		}
 
 		/// <summary>
-		/// The stock a kind belongs to, for the line included with an inbox
-		/// notification; <c>"other"</c> when the reply is not from a recognised
+		/// The stock a kind belongs to, for the <c>kind=</c> field of log lines;
+		/// <c>"other"</c> when the reply is not from a recognised
 		/// stock.
 		/// </summary>
 		public static string ToToken(ReplyContentKind kind)
