@@ -122,12 +122,12 @@ namespace BrataDex.Rendering
                 }
 
                 List<string[]> rows = new List<string[]>();
-                for (int datum = 0; datum < item.Data.Count; datum++)
+                for (int dataIndex = 0; dataIndex < item.Data.Count; dataIndex++)
                 {
-                    ClearingDatum data = item.Data[datum];
+                    ClearingDatum datum = item.Data[dataIndex];
                     // Only a value declared as a date is reformatted; any other value is shown as sent.
-                    string value = string.Equals(data.TypeCode.Trim(), DateTypeCode, StringComparison.OrdinalIgnoreCase) ? GermanFormat.Date(data.Value) : data.Value;
-                    rows.Add(new[] { data.Label, value, data.TypeCode });
+                    string value = string.Equals(datum.TypeCode.Trim(), DateTypeCode, StringComparison.OrdinalIgnoreCase) ? GermanFormat.Date(datum.Value) : datum.Value;
+                    rows.Add(new[] { datum.Label, value, datum.TypeCode });
                 }
 
                 composer.Table(new[] { "Bezeichnung", "Wert", "Typ" }, new[] { 200f, 200f, 75f }, null, rows);
