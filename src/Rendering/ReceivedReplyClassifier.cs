@@ -51,8 +51,8 @@ namespace BrataDex.Rendering
 		}
 
 		/// <summary>
-		/// The stock a kind belongs to, for the line included with an inbox
-		/// notification; <c>"other"</c> when the reply is not from a recognised
+		/// The stock a kind belongs to, for the <c>kind=</c> field of log lines;
+		/// <c>"other"</c> when the reply is not from a recognised
 		/// stock.
 		/// </summary>
 		public static string ToToken(ReplyContentKind kind)
@@ -116,7 +116,7 @@ namespace BrataDex.Rendering
 					// a list that is malformed after its root still counts as a clearing list.
 					if (reader.MoveToContent() != XmlNodeType.Element)
 						return false;
-					return string.Equals(reader.LocalName, "dialogfallListe",
+					return string.Equals(reader.LocalName, ClearingFileParser.RootElementName,
 						StringComparison.Ordinal);
 				}
 			}
