@@ -4,13 +4,13 @@ namespace BrataDex.Gui
 {
     /// <summary>
     /// Callback of the catalog search that reports whether the progress form's cancel
-    /// button was pressed (plans/2026-07-02.md, Part 11.1).
+    /// button was pressed.
     /// </summary>
     internal delegate bool SearchCancelled();
 
     /// <summary>
     /// Callback of the catalog search that reports the progress after every single
-    /// cataloged XSD (plans/2026-07-02.md, Part 11.1).
+    /// cataloged XSD.
     /// </summary>
     internal delegate void SearchProgress(int done, int total);
 }

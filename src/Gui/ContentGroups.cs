@@ -1,9 +1,8 @@
 namespace BrataDex.Gui
 {
     /// <summary>
-    /// Grouping of the form catalog into the operator's catalog window
-    /// (plans/2026-07-02.md, Part 10.1): every entry sits in exactly one of these
-    /// groups, and each group gets its own list of the window.
+    /// Grouping of the form catalog into the operator's catalog window: every entry
+    /// sits in exactly one of these groups, and each group gets its own list of the window.
     /// </summary>
     internal enum CatalogGroupKind
     {

@@ -1,8 +1,7 @@
 namespace BrataDex.Notifications
 {
     /// <summary>
-    /// Which notification window an operator notification uses
-    /// (plans/2026-05-18.md, Part 16.6).
+    /// Which notification window an operator notification uses.
     /// </summary>
     internal enum NotificationWindowKind
     {
