@@ -1,21 +1,21 @@
 namespace BrataDex.Gui
 {
     /// <summary>
-    /// Grouping of the form catalog into the operator's catalog window: every entry
-    /// sits in exactly one of these groups, and each group gets its own list of the window.
+    /// Grouping of the print-ready catalog in the overview window: every entry sits in
+    /// exactly one of these groups, and each group gets its own row in the group list.
     /// </summary>
     internal enum CatalogGroupKind
     {
-        /// <summary>Actively usable according to the resolved TORVOZA profile.</summary>
+        /// <summary>Copies for one contribution account, rendered from a KB or clearing reply.</summary>
         Account,
 
-        /// <summary>Must be human-reviewed before it may be imported as a profile.</summary>
+        /// <summary>Must be reviewed by a person before it may be handed on.</summary>
         Review,
 
-        /// <summary>Program-internal prints; not sendable.</summary>
+        /// <summary>Internal copies (_INTERN): cases without a sure employer, or a reply that could not be read; never handed on.</summary>
         Internal,
 
-        /// <summary>No sendable profile and no help/internal marker.</summary>
+        /// <summary>Protocols and other replies that belong to no single employer.</summary>
         Other,
 
         /// <summary>Receipt confirmation of a submission.</summary>
@@ -23,7 +23,7 @@ namespace BrataDex.Gui
     }
 
     /// <summary>
-    /// Reasons an initial-import entry needs review.
+    /// Reasons a print-ready copy goes to review.
     /// </summary>
     internal static class CatalogReviewReasons
     {

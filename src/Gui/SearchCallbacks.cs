@@ -3,14 +3,14 @@ using System.Windows.Forms;
 namespace BrataDex.Gui
 {
     /// <summary>
-    /// Callback of the catalog search that reports whether the progress form's cancel
-    /// button was pressed.
+    /// Callback of the catalog search that reports whether the search is to stop; it is
+    /// asked before each entry.
     /// </summary>
     internal delegate bool SearchCancelled();
 
     /// <summary>
-    /// Callback of the catalog search that reports the progress after every single
-    /// cataloged XSD.
+    /// Callback of the catalog search that reports the progress: the entries searched so
+    /// far and the entry count.
     /// </summary>
     internal delegate void SearchProgress(int done, int total);
 }
