@@ -283,10 +283,10 @@ namespace BrataDex.Gui
                     return new string[0];
                 }
 
-                int ignored;
-                // ignored holds the number of preamble bytes to skip when decoding.
-                string decoded = Commands.PrinterPageBreakFormatter.DetectEncoding(content, out ignored)
-                    .GetString(content, ignored, content.Length - ignored);
+                int preambleLength;
+                // preambleLength holds the number of preamble bytes to skip when decoding.
+                string decoded = Commands.PrinterPageBreakFormatter.DetectEncoding(content, out preambleLength)
+                    .GetString(content, preambleLength, content.Length - preambleLength);
                 // CRLF, lone CR and form feed all count as line breaks, so a page break never
                 // joins two lines.
                 return decoded.Replace("\r\n", "\n").Replace('\r', '\n').Replace('\u000c', '\n').Split('\n');
