@@ -137,7 +137,7 @@ namespace BrataDex.Gui
             {
                 FileInfo info = new FileInfo(sourcePath);
                 // Sources over 32 MiB (33,554,432 bytes) or no longer present are not searched.
-                if (!info.Exists || info.Length > 33554432L)
+                if (!info.Exists || info.Length > ReadableReplyRenderer.MaxPayloadBytes)
                 {
                     return null;
                 }

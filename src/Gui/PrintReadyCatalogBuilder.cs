@@ -283,7 +283,7 @@ namespace BrataDex.Gui
                     // while a file is still arriving. Sources passed to TrustAsComplete are never
                     // recent, whatever their age.
                     DateTime modified = File.GetLastWriteTimeUtc(entry.SourcePath);
-                    entry.IsRecent = (DateTime.UtcNow - modified).TotalSeconds < 120d
+                    entry.IsRecent = (DateTime.UtcNow - modified).TotalSeconds < PrintReadyRebuilder.RecentWriteSeconds
                         && !completeSources.Contains(Path.GetFullPath(entry.SourcePath));
                     entry.ReceivedAt = modified.ToLocalTime();
                 }
