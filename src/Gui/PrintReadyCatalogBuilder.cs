@@ -171,7 +171,7 @@ namespace BrataDex.Gui
             }
 
             entry.Group = CatalogGroupKind.Review;
-            entry.ReviewReason = "source-missing";
+            entry.ReviewReason = CatalogReviewReasons.SourceMissing;
             return Finish(entry, pdfPath);
         }
 
@@ -181,14 +181,14 @@ namespace BrataDex.Gui
             if (sources.Count != 1)
             {
                 entry.Group = CatalogGroupKind.Review;
-                entry.ReviewReason = "source-ambiguous";
+                entry.ReviewReason = CatalogReviewReasons.SourceAmbiguous;
                 return;
             }
             AttachSource(entry, sources[0]);
             if (!entry.SourceKindKnown)
             {
                 entry.Group = CatalogGroupKind.Review;
-                entry.ReviewReason = "source-unreadable";
+                entry.ReviewReason = CatalogReviewReasons.SourceUnreadable;
                 return;
             }
             // A single copy whose source has a readable KB+CM layout is sent to review, while the
@@ -196,7 +196,7 @@ namespace BrataDex.Gui
             if (ReceivedReplyClassifier.HasReadableLayout(entry.SourceKind))
             {
                 entry.Group = CatalogGroupKind.Review;
-                entry.ReviewReason = "legacy-combined";
+                entry.ReviewReason = CatalogReviewReasons.LegacyCombined;
                 return;
             }
             entry.Group = ReplyMatcher.IsMeldebestaetigungPriorityFile(entry.SourcePath)
@@ -213,7 +213,7 @@ namespace BrataDex.Gui
             if (!EmployerPartition.TryNormalizeKey(carrier, account, out canonical) || !string.Equals(canonical, tail, StringComparison.Ordinal))
             {
                 entry.Group = CatalogGroupKind.Review;
-                entry.ReviewReason = "non-canonical-key";
+                entry.ReviewReason = CatalogReviewReasons.NonCanonicalKey;
                 return;
             }
             string sourcePath = ResolveSource(stem, owners, entry);
@@ -224,7 +224,7 @@ namespace BrataDex.Gui
             if (!entry.SourceKindKnown)
             {
                 entry.Group = CatalogGroupKind.Review;
-                entry.ReviewReason = "source-unreadable";
+                entry.ReviewReason = CatalogReviewReasons.SourceUnreadable;
                 return;
             }
             // Only a KB+CM reply gets an account group: an account filename
@@ -233,7 +233,7 @@ namespace BrataDex.Gui
             if (!ReceivedReplyClassifier.HasReadableLayout(entry.SourceKind))
             {
                 entry.Group = CatalogGroupKind.Review;
-                entry.ReviewReason = "source-not-kb-cm";
+                entry.ReviewReason = CatalogReviewReasons.SourceNotKbOrCm;
                 return;
             }
             entry.Group = CatalogGroupKind.Account;
@@ -258,8 +258,8 @@ namespace BrataDex.Gui
             // exact owner.
             if (owners.TryGetValue(stem, out direct)) { candidates.AddRange(direct); }
             else if (counter.Success && owners.TryGetValue(counter.Groups[1].Value, out direct)) { candidates.AddRange(direct); }
-            if (candidates.Count == 0) { entry.ReviewReason = "source-missing"; return null; }
-            if (candidates.Count > 1) { entry.ReviewReason = "source-ambiguous"; return null; }
+            if (candidates.Count == 0) { entry.ReviewReason = CatalogReviewReasons.SourceMissing; return null; }
+            if (candidates.Count > 1) { entry.ReviewReason = CatalogReviewReasons.SourceAmbiguous; return null; }
             return candidates[0];
         }
 

@@ -937,17 +937,17 @@ namespace BrataDex.Gui {
 
         private static string ReviewText(string reason) {
             switch (reason) {
-                case "legacy-combined":
+                case CatalogReviewReasons.LegacyCombined:
                     return "Gemeinsame Druckfassung einer älteren Version – kann mehrere Dienstgeber enthalten";
-                case "source-missing":
+                case CatalogReviewReasons.SourceMissing:
                     return "Die zugehörige Rückmeldung liegt nicht im Ordner";
-                case "source-ambiguous":
+                case CatalogReviewReasons.SourceAmbiguous:
                     return "Mehrere Rückmeldungen passen zu diesem Namen";
-                case "source-not-kb-cm":
+                case CatalogReviewReasons.SourceNotKbOrCm:
                     return "Der Name passt nicht zum Inhalt der Rückmeldung";
-                case "source-unreadable":
+                case CatalogReviewReasons.SourceUnreadable:
                     return "Die zugehörige Rückmeldung ist derzeit nicht lesbar";
-                case "non-canonical-key":
+                case CatalogReviewReasons.NonCanonicalKey:
                     return "Unbekanntes Namensmuster";
                 default:
                     // Unknown reasons show an empty status instead of a guessed text.
