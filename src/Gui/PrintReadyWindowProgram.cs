@@ -210,10 +210,9 @@ namespace BrataDex.Gui
             for (index = 0; index < catalog.Groups.Count; index++)
             {
                 CatalogGroup group = catalog.Groups[index];
-                string groupToken = PrintReadyCatalog.GroupToken(group.Kind);
 
                 Console.WriteLine(
-                    "overview.group=" + groupToken
+                    "overview.group=" + PrintReadyCatalog.GroupToken(group.Kind)
                     + "|key=" + group.Key
                     + "|files=" + group.Entries.Count.ToString()
                     + "|open=" + group.OpenCount.ToString()
