@@ -10,8 +10,6 @@ namespace BrataDex.Soap
     /// </summary>
     internal static class TlsConfigurator
     {
-        private const int Tls11SecurityProtocolValue = 0x300;
-        private const int Tls12SecurityProtocolValue = 0xC00;
         private static readonly object tlsConfigurationSyncRoot = new object();
         private static bool tlsProtocolsConfigured;
 
