@@ -1,7 +1,7 @@
 namespace BrataDex.Security
 {
     /// <summary>
-    /// Which API key a signature is made with (the dual-key concept, plans/0.3.0.md §5.4).
+    /// Which API key a signature is made with (the dual-key concept).
     /// </summary>
     internal enum ApiKeySlot
     {

@@ -1,8 +1,7 @@
 namespace BrataDex.Soap
 {
     /// <summary>
-    /// Exact HTTP header values the TORVOZA endpoints expect
-    /// (plans/received_2026-05-05.md §6.5, send_2026-05-06.md §6.5).
+    /// Exact HTTP header values the TORVOZA endpoints expect.
     /// These are not negotiable: the endpoints reject deviating values.
     /// </summary>
     internal static class SoapHeaders
