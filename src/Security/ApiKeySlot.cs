@@ -1,7 +1,7 @@
 namespace BrataDex.Security
 {
     /// <summary>
-    /// Which API key a signature is made with (the dual-key concept).
+    /// Which API key a request is sent with (the dual-key concept).
     /// </summary>
     internal enum ApiKeySlot
     {
