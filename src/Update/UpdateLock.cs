@@ -79,7 +79,7 @@ namespace BrataDex.Update {
             HttpStatus = httpStatus;
         }
 
-        /// <summary>A short, ASCII token: no-update-feed, access-denied…</summary>
+        /// <summary>A short, ASCII token: not-authentic, access-denied…</summary>
         public string Reason { get; private set; }
         /// <summary>The HTTP status of a refused network fetch; 0 otherwise.</summary>
         public int HttpStatus { get; private set; }
