@@ -131,7 +131,7 @@ namespace BrataDex.Soap
 
             // Only status 557 triggers the second key; every other failure status is returned as
             // is.
-            if (string.Equals(primaryAttempt.Result.Status, "557", StringComparison.Ordinal))
+            if (string.Equals(primaryAttempt.Result.Status, Status.TorvozaStatusCodes.ApiKeyInvalid, StringComparison.Ordinal))
             {
                 return true;
             }

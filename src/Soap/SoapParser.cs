@@ -55,7 +55,7 @@ namespace BrataDex.Soap
             XmlNode faultNode = document.SelectSingleNode("//*[local-name()='Fault']");
             if (faultNode != null)
             {
-                result.Status = "500";
+                result.Status = TorvozaStatusCodes.InternalError;
                 result.Message = ExtractInnerText(faultNode, "faultstring");
                 return result;
             }
