@@ -77,9 +77,9 @@ namespace BrataDex.Soap
             builder.Append("--" + boundary + "\r\n");
             builder.Append("Content-Type: " + (string.IsNullOrEmpty(request.ContentType) ? "application/octet-stream" : request.ContentType) + "\r\n");
             builder.Append("Content-Transfer-Encoding: binary\r\n");
-            // Both branches give "payload", so the attachment Content-ID is always "payload" and
-            // the send envelope's contentId has to match it.
-            builder.Append("Content-ID: <" + (startContentId == "payload" ? "payload" : "payload") + ">\r\n");
+            // The attachment Content-ID is always "payload", so the send envelope's contentId has
+            // to match it.
+            builder.Append("Content-ID: <payload>\r\n");
             builder.Append("Content-Disposition: attachment; name=\"" + EscapeHeaderValue(request.FileName) + "\"; filename=\"" + EscapeHeaderValue(request.FileName) + "\"\r\n\r\n");
 
             byte[] prefix = Encoding.UTF8.GetBytes(builder.ToString());
