@@ -85,8 +85,7 @@ namespace BrataDex.Soap
 
             try
             {
-                string headerSnapshot = BuildHttpRequestHeaderSnapshot(endpoint, contentType, contentLength);
-                File.WriteAllText(context.HeadersPath, headerSnapshot, Encoding.UTF8);
+                File.WriteAllText(context.HeadersPath, BuildHttpRequestHeaderSnapshot(endpoint, contentType, contentLength), Encoding.UTF8);
                 File.AppendAllText(
                     context.MetadataPath,
                     Environment.NewLine +
