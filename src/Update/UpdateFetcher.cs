@@ -337,7 +337,7 @@ namespace BrataDex.Update {
                         int status = (int) response.StatusCode;
                         // 407 is the proxy asking for authentication, reported as a proxy refusal
                         // rather than a server status.
-                        if (status == 407) {
+                        if (response.StatusCode == HttpStatusCode.ProxyAuthenticationRequired) {
                             return new UpdateRefusedException("proxy-refused", ex.Message, status, ex);
                         }
                         return new UpdateRefusedException("http-status", "The update server answered HTTP " + status + ".", status, ex);
