@@ -87,12 +87,12 @@ namespace BrataDex.Update
             // a rooted path: Windows drive form ("C:\...") or UNC form ("\\host\share\...")
             if (value.Length > 2 && LooksLikePath(value))
             {
-                string folder;
+                string manifestPath;
                 try
                 {
                     // GetFullPath normalizes segments such as "..", so Location names the real
                     // target.
-                    folder = Path.GetFullPath(value);
+                    manifestPath = Path.GetFullPath(value);
                 }
                 catch (Exception exception)
                 {
@@ -101,7 +101,7 @@ namespace BrataDex.Update
                         "The update path is not a valid path: " + exception.Message);
                 }
 
-                return new UpdateSource(folder, null);
+                return new UpdateSource(manifestPath, null);
             }
 
             throw new UpdateRefusedException(
