@@ -8,8 +8,8 @@ using BrataDex.Update;
 namespace BrataDex.Cli.Commands
 {
     /// <summary>
-    /// Updates the installed program from the signed update manifest
-    /// (plans/2026-07-01.md). <c>--check</c> only reports what is available
+    /// Updates the installed program from the signed update manifest.
+    /// <c>--check</c> only reports what is available
     /// and changes nothing, so the decision to install stays with the
     /// operator.
     /// </summary>
