@@ -1,29 +1,27 @@
 namespace BrataDex.Status
 {
     /// <summary>
-    /// Category of a command outcome for the task scheduler and the operator
-    /// (plans/0.3.0.md §11.6, plans/received_2026-05-05.md §7.3).
+    /// Category of a command outcome for the task scheduler and the operator.
     /// </summary>
     internal enum FailureCategory
     {
         /// <summary>Command completed successfully.</summary>
         Success,
 
-        /// <summary>Work is pending (plans/2026-05-21.md, Part 31.1); exit code 3.
-        /// Normalized TORVOZA final case (Part 32): no reply present yet,
+        /// <summary>Work is pending; exit code 3.
+        /// Normalized TORVOZA final case: no reply present yet,
         /// including a reply window that expired without a reply.</summary>
         Pending,
 
-        /// <summary>Final case irrecoverably unclear (plans/2026-05-15.md Part 12.14,
-        /// Part 32): the reply answer could not be read despite documents. Resolved by
-        /// an operator helper action (PSReplyProbe), not automatically.</summary>
+        /// <summary>Final case irrecoverably unclear: the reply answer could not be
+        /// read despite documents. Resolved by an operator helper action (PSReplyProbe),
+        /// not automatically.</summary>
         OutcomeUnknown,
 
         /// <summary>Duplicate: the correlation ID was already submitted.</summary>
         /// <remarks>
         /// On response-driven services this is resolved before the GUI sees it — the
-        /// recovery run waits for the reception that carries the correlation
-        /// (plans/2026-07-01.md, Part 54.2); see
+        /// recovery run waits for the reception that carries the correlation; see
         /// <see cref="ReportKind.Duplicate"/>.
         /// </remarks>
         Duplicate,
@@ -42,7 +40,7 @@ namespace BrataDex.Status
 
         /// <summary>Local capture was skipped for a locally wanted service: local
         /// storage is a stated goal and is not replaced by a fallback to the official
-        /// PDF (plans/0.3.0.md §3.5, plans/0.5.0.md).</summary>
+        /// PDF.</summary>
         LocalCapture,
     }
 }

@@ -7,7 +7,7 @@ namespace BrataDex.Status
     /// </summary>
     /// <remarks>
     /// Only the success case has a countdown — the two problem windows stay on the
-    /// screen until they are closed by hand (plans/2026-07-02.md, Part 9.3).
+    /// screen until they are closed by hand.
     /// </remarks>
     internal enum ReportKind
     {
@@ -17,29 +17,29 @@ namespace BrataDex.Status
         /// <summary>The run started and found nothing to do (empty schedule, no new
         /// receptions): a real outcome, reported without telling "Erfolgreich" — the
         /// operator expects something a successful submission or delivery brought, and
-        /// an empty result is not one of them (plans/2026-07-02.md, Part 9.5).</summary>
+        /// an empty result is not one of them.</summary>
         Nothing,
 
         /// <summary>No final answer yet (for example, reply outstanding); the correlation
-        /// stays in the run marker for a later rerun (plans/2026-05-21.md, Part 31.1).</summary>
+        /// stays in the run marker for a later rerun.</summary>
         Pending,
 
-        /// <summary>Final case irrecoverably unclear (plans/2026-05-15.md Part 12.14,
-        /// Part 32): decisions were not stored automatically.</summary>
+        /// <summary>Final case irrecoverably unclear: decisions were not stored
+        /// automatically.</summary>
         OutcomeUnknown,
 
         /// <summary>The form was submitted before, and the existing TORVOZA submission data
         /// file was found again and printed; the new form is not submitted and nothing is
-        /// stored (plans/2026-07-07.md, Part 44).</summary>
+        /// stored.</summary>
         Duplicate,
 
         /// <summary>Stable state on the customer side: an official local storage target is
-        /// missing or unusable (plans/2026-06-19.md, Part 38; plans/0.6.0.md §6),
+        /// missing or unusable,
         /// independent of the operating mode — the negative case of a locally wanted service.</summary>
         LocalCapture,
 
         /// <summary>Computer failure (TORVOZA outage, transport, machine state); its window
-        /// stays on the screen until it is closed (plans/2026-07-02.md, Part 9.3).</summary>
+        /// stays on the screen until it is closed.</summary>
         Failure,
     }
 }

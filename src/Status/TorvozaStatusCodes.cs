@@ -1,8 +1,7 @@
 namespace BrataDex.Status
 {
     /// <summary>
-    /// Known TORVOZA result codes (status.statusCode), grouped by subsystem
-    /// (plans/0.3.0.md §11.5, earlier_release/base_status_description.txt).
+    /// Known TORVOZA result codes (status.statusCode), grouped by subsystem.
     /// Unknown codes are handled as not permanent.
     /// </summary>
     internal static class TorvozaStatusCodes
