@@ -112,7 +112,7 @@ namespace BrataDex.Status
         }
 
         /// <summary>
-        /// StatusCode is always empty here because the outcome was not read from an TORVOZA reply; the
+        /// StatusCode is always empty here because the outcome was not read from a TORVOZA reply; the
         /// console line carries the local outcome token instead.
         /// </summary>
         public static FailureAdvice ForUnknownOutcome(OutcomeUnknownReason reason, int httpStatus)

@@ -14,8 +14,7 @@ namespace BrataDex.Status
         Pending,
 
         /// <summary>Final case irrecoverably unclear: the reply answer could not be
-        /// read despite documents. Resolved by an operator helper action (PSReplyProbe),
-        /// not automatically.</summary>
+        /// read despite documents. Resolved by an operator action, not automatically.</summary>
         OutcomeUnknown,
 
         /// <summary>Duplicate: the correlation ID was already submitted.</summary>
@@ -38,9 +37,8 @@ namespace BrataDex.Status
         /// <summary>Unclassified condition.</summary>
         Unknown,
 
-        /// <summary>Local capture was skipped for a locally wanted service: local
-        /// storage is a stated goal and is not replaced by a fallback to the official
-        /// PDF.</summary>
+        /// <summary>TransportMode LocalCapture: the request was written to the local
+        /// capture folder and no HTTP request was sent.</summary>
         LocalCapture,
     }
 }

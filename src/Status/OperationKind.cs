@@ -4,11 +4,6 @@ namespace BrataDex.Status
     /// Business operation a single CLI invocation served — the unit of operator
     /// notification and of the end-of-run normalization.
     /// </summary>
-    /// <remarks>
-    /// The enum name is the stable identifier written to the operator history files
-    /// (<c>lastNotification.operation=Submit</c>); renaming an entry invalidates the
-    /// notification state of installed task batches.
-    /// </remarks>
     internal enum OperationKind
     {
         /// <summary>No notifiable operation: diagnostics, inspection, maintenance,
@@ -21,18 +16,17 @@ namespace BrataDex.Status
         /// <summary>A receive run of one service (fetch receptions and replies).</summary>
         Receive,
 
-        /// <summary>A read-only inspection of local reception storage.</summary>
+        /// <summary>A read-only inspection of the replies waiting at TORVOZA.</summary>
         Inspect,
 
         /// <summary>Printing a decoded reception or reply for an operator.</summary>
         Print,
 
-        /// <summary>The Print preparation — fetch and decode before the dialog:
-        /// its own budget and its own outage guard.</summary>
+        /// <summary>The Print preparation — writing the readable print-ready copies of
+        /// replies already received; nothing is printed.</summary>
         PrintPreparation,
 
-        /// <summary>The routine overview command: it never
-        /// notifies on a normal outcome, and it owns the writing of the daily run history.</summary>
+        /// <summary>The routine overview command: it never notifies on a normal outcome.</summary>
         Overview,
 
         /// <summary>Replacing this program file with a newer signed version.</summary>

@@ -11,14 +11,11 @@ namespace BrataDex.Status
         /// <summary>No answer up to the timeout — the reply will possibly still arrive.</summary>
         NoAnswer,
 
-        /// <summary>Answer received, but not legible/decodable (stored binarily;
-        /// Crystal report unreadable).</summary>
+        /// <summary>Answer received, but not legible/decodable (stored binarily).</summary>
         UnreadableAnswer,
 
-        /// <summary>TORVOZA reported an error while retrieving the reply
-        /// (enterprise-level) — e.g. PreParation <c>status.description</c>
-        /// "Unexpected error in app (ErrorCode: SOA-10455)". Distinct from a timeout:
-        /// operator recovery is a retry, tokenless where possible.</summary>
+        /// <summary>TORVOZA answered with an HTTP error status and no readable result.
+        /// Distinct from a timeout: operator recovery is a retry.</summary>
         ServerError,
     }
 }

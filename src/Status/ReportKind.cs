@@ -33,9 +33,8 @@ namespace BrataDex.Status
         /// stored.</summary>
         Duplicate,
 
-        /// <summary>Stable state on the customer side: an official local storage target is
-        /// missing or unusable,
-        /// independent of the operating mode — the negative case of a locally wanted service.</summary>
+        /// <summary>The run used the LocalCapture transport mode: the request was written to
+        /// the local capture folder and nothing was sent to TORVOZA.</summary>
         LocalCapture,
 
         /// <summary>Computer failure (TORVOZA outage, transport, machine state); its window
