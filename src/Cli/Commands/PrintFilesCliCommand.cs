@@ -84,8 +84,8 @@ namespace BrataDex.Cli.Commands
 
             Console.WriteLine("print.missingFileCount=" + missingFileCount);
 
-            // The zero passed here is handed on unchanged; the shown code does not reveal its
-            // meaning.
+            // The listed files are taken as they are, with no notices left out, so the excluded
+            // notice count is zero.
             return new PrintFilesCommand(context.Logger).Execute(filePaths, 0, outputPath, dryRun);
         }
 

@@ -80,7 +80,7 @@ namespace BrataDex.Cli.Commands
         // Testbare Übersetzung des fachlichen Ergebnisses in einen Bericht.
         internal static OperatorReport BuildReport(SendOutcome outcome)
         {
-            // Order decides the report: local capture, then unknown outcome, then an TORVOZA status,
+            // Order decides the report: local capture, then unknown outcome, then a TORVOZA status,
             // then a success summary, and finally the exit code alone.
             if (outcome.IsLocalCapture)
             {
