@@ -129,7 +129,7 @@ namespace BrataDex.Cli.Commands
 
         private static string BuildSuccessSummary(ReceiveAllResult result)
         {
-            string base_ = result.DownloadedCount == 1
+            string summary = result.DownloadedCount == 1
                 ? "1 Rückmeldung wurde von TORVOZA abgeholt"
                 : result.DownloadedCount + " Rückmeldungen wurden von TORVOZA abgeholt";
 
@@ -137,20 +137,20 @@ namespace BrataDex.Cli.Commands
             {
                 if (PrintStatuses.Is(result.PrintStatus, "failed"))
                 {
-                    return base_ + ". Der Druck war nicht möglich; die Dateien liegen im Ordner \"print-ready\" und können von dort gedruckt werden.";
+                    return summary + ". Der Druck war nicht möglich; die Dateien liegen im Ordner \"print-ready\" und können von dort gedruckt werden.";
                 }
 
-                return base_ + ".";
+                return summary + ".";
             }
 
             // Printed counts equal to or above the download count read as "all printed", e.g. 3 of
             // 3 gives "und gedruckt.", 2 of 3 gives "davon 2 gedruckt.".
             if (result.PrintedCount >= result.DownloadedCount)
             {
-                return base_ + " und gedruckt.";
+                return summary + " und gedruckt.";
             }
 
-            return base_ + ", davon " + result.PrintedCount + " gedruckt.";
+            return summary + ", davon " + result.PrintedCount + " gedruckt.";
         }
     }
 }
