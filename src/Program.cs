@@ -46,13 +46,13 @@ namespace BrataDex
             if (IsHelpRequest(args))
             {
                 PrintUsage();
-                return 0;
+                return ExitCodes.Success;
             }
 
             if (VersionReport.IsRequest(args))
             {
                 VersionReport.Print();
-                return 0;
+                return ExitCodes.Success;
             }
 
             try
@@ -155,7 +155,7 @@ namespace BrataDex
                 {
                     logger.Error("event=command-failed category=" + advisory.Advice.LogCategory
                         + " command=" + command + " correlationId=" + correlationId
-                        + " exitCode=" + 1 + ".", advisory);
+                        + " exitCode=" + ExitCodes.Failure + ".", advisory);
                 }
 
                 // Operator data failures exit with 1, the same as unexpected exceptions, but carry
@@ -165,26 +165,26 @@ namespace BrataDex
                 bool finalVisible = UserNotifier.Show(settings, failure, logger, correlationId, silent);
                 // A failed run fetched nothing it can list, so a list left by an earlier run goes.
                 ReceivedFileListFile.Write(requestedResultFile, null, logger);
-                ResultFileWriter.Write(requestedResultFile, operation, failure.Kind, 1,
+                ResultFileWriter.Write(requestedResultFile, operation, failure.Kind, ExitCodes.Failure,
                     OperatorMessageComposer.Build(failure, logger == null ? string.Empty : logger.LogFilePath, correlationId),
                     string.Empty, correlationId, finalVisible, logger);
-                return 1;
+                return ExitCodes.Failure;
             }
             catch (ArgumentException usage)
             {
                 if (logger != null)
                 {
                     logger.Error("event=command-failed category=UsageError command=" + command
-                        + " correlationId=" + correlationId + " exitCode=" + 2 + ".", usage);
+                        + " correlationId=" + correlationId + " exitCode=" + ExitCodes.Usage + ".", usage);
                 }
                 Console.Error.WriteLine(usage.Message);
                 PrintUsage();
                 bool finalVisible = UserNotifier.ShowUsageError(settings, logger, correlationId);
                 ReceivedFileListFile.Write(requestedResultFile, null, logger);
-                ResultFileWriter.WriteFailure(requestedResultFile, 2,
+                ResultFileWriter.WriteFailure(requestedResultFile, ExitCodes.Usage,
                     OperatorMessageComposer.BuildUsageError(logger == null ? string.Empty : logger.LogFilePath, correlationId),
                     correlationId, finalVisible, logger, false);
-                return 2;
+                return ExitCodes.Usage;
             }
             catch (Exception ex)
             {
@@ -193,17 +193,17 @@ namespace BrataDex
                 {
                     logger.Error("event=command-failed category=" + advice.LogCategory
                         + " command=" + command + " correlationId=" + correlationId
-                        + " exitCode=" + 1 + ".", ex);
+                        + " exitCode=" + ExitCodes.Failure + ".", ex);
                 }
 
                 Console.Error.WriteLine(advice.ConsoleMessage);
                 OperatorReport failure = OperatorReport.Failure(operation, advice);
                 bool finalVisible = UserNotifier.Show(settings, failure, logger, correlationId, silent);
                 ReceivedFileListFile.Write(requestedResultFile, null, logger);
-                ResultFileWriter.Write(requestedResultFile, operation, failure.Kind, 1,
+                ResultFileWriter.Write(requestedResultFile, operation, failure.Kind, ExitCodes.Failure,
                     OperatorMessageComposer.Build(failure, logger == null ? string.Empty : logger.LogFilePath, correlationId),
                     string.Empty, correlationId, finalVisible, logger);
-                return 1;
+                return ExitCodes.Failure;
             }
         }
 
