@@ -42,7 +42,7 @@ namespace BrataDex.Cli.Commands
             Console.WriteLine("secondaryIsPlaceholder=" + (provider.IsPlaceholder(ApiKeySlot.Secondary) ? "true" : "false"));
 
             context.Logger.Info("api-key-status command was executed.");
-            return 0;
+            return ExitCodes.Success;
         }
     }
 }

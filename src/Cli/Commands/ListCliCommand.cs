@@ -57,7 +57,7 @@ namespace BrataDex.Cli.Commands
             if (result.IsLocalCapture)
             {
                 context.Report = OperatorReport.LocalCapture(OperationKind.Inspect);
-                return 0;
+                return ExitCodes.Success;
             }
 
             // An unknown outcome gets its own exit code 3, distinct from failure (1), so callers
@@ -65,11 +65,11 @@ namespace BrataDex.Cli.Commands
             if (result.OutcomeUnknown != OutcomeUnknownReason.None)
             {
                 context.Report = OperatorReport.ForUnknownOutcome(OperationKind.Inspect, result.OutcomeUnknown, result.HttpStatus);
-                return 3;
+                return ExitCodes.Pending;
             }
 
             context.Report = BuildReport(result);
-            return result.IsSuccess ? 0 : 1;
+            return result.IsSuccess ? ExitCodes.Success : ExitCodes.Failure;
         }
 
         private static OperatorReport BuildReport(ServiceResult result)

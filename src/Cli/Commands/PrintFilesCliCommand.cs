@@ -94,7 +94,7 @@ namespace BrataDex.Cli.Commands
         {
             // Order matters: a failure wins over dry-run and cancel, so a failed preview still
             // reports as failed.
-            if (result.ExitCode != 0)
+            if (result.ExitCode != ExitCodes.Success)
             {
                 return OperatorReport.Failure(OperationKind.Print, FailureAdvice.ForPrintFailure(result.Status));
             }

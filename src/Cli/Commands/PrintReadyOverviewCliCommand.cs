@@ -58,10 +58,10 @@ namespace BrataDex.Cli.Commands
             if (PrintReadyOverviewStatuses.Is(status, "failed"))
             {
                 context.Report = OperatorReport.Failure(OperationKind.Overview, FailureAdvice.ForOverviewWindowNotStarted());
-                return 1;
+                return ExitCodes.Failure;
             }
 
-            return 0;
+            return ExitCodes.Success;
         }
 
         private static string ResolveReplyFolder(string path)

@@ -84,7 +84,7 @@ namespace BrataDex.Cli.Commands
 
             // Only the "failed" status yields exit code 1; partial fallbacks or skips still exit
             // 0.
-            return PrintReadyRebuildStatuses.Is(result.Status, "failed") ? 1 : 0;
+            return PrintReadyRebuildStatuses.Is(result.Status, "failed") ? ExitCodes.Failure : ExitCodes.Success;
         }
 
         private static OperatorReport BuildReport(PrintReadyRebuildResult result)

@@ -108,7 +108,7 @@ namespace BrataDex.Cli.Commands
                 return OperatorReport.Failure(OperationKind.Receive, FailureAdvice.ForReplyStoredOutsideOutputFolder(result.FallbackStoreDirectory));
             }
 
-            if (result.ExitCode != 0)
+            if (result.ExitCode != ExitCodes.Success)
             {
                 // A list status gives a more specific report than the generic failure.
                 if (!string.IsNullOrEmpty(result.ListStatus))

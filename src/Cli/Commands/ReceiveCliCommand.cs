@@ -64,7 +64,7 @@ namespace BrataDex.Cli.Commands
             if (result.OutcomeUnknown != OutcomeUnknownReason.None)
             {
                 context.Report = OperatorReport.ForUnknownOutcome(Operation, result.OutcomeUnknown, result.HttpStatus);
-                return 3;
+                return ExitCodes.Pending;
             }
 
             // Local capture is checked after the unknown outcome, so an unknown outcome wins even
@@ -72,14 +72,14 @@ namespace BrataDex.Cli.Commands
             if (result.IsLocalCapture)
             {
                 context.Report = OperatorReport.LocalCapture(Operation);
-                return 0;
+                return ExitCodes.Success;
             }
 
             if (result.IsSuccess && !result.HasStoredFile)
             {
                 // TORVOZA hat keine abholbare Datei gemeldet.
                 context.Report = OperatorReport.Pending(Operation, null);
-                return 3;
+                return ExitCodes.Pending;
             }
 
             // Success is reached here only with a stored file, since success without a file
@@ -87,11 +87,11 @@ namespace BrataDex.Cli.Commands
             if (result.IsSuccess)
             {
                 context.Report = OperatorReport.Success(Operation, "Die Rückmeldung wurde von TORVOZA abgeholt und gespeichert.");
-                return 0;
+                return ExitCodes.Success;
             }
 
             context.Report = OperatorReport.ForStatus(Operation, result.Status, result.Message);
-            return 1;
+            return ExitCodes.Failure;
         }
     }
 }

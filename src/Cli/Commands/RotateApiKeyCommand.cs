@@ -40,7 +40,7 @@ namespace BrataDex.Cli.Commands
                 context.Logger.Info("rotate-api-key command was executed. active slot was already Secondary.");
                 Console.WriteLine("activeSlot=Secondary");
                 Console.WriteLine("rotation=already-secondary");
-                return 0;
+                return ExitCodes.Success;
             }
 
             context.Credentials.SaveApiKeyActiveSlot(ApiKeySlot.Secondary);
@@ -48,7 +48,7 @@ namespace BrataDex.Cli.Commands
             context.Logger.Info("rotate-api-key command was executed. active slot switched to Secondary.");
             Console.WriteLine("activeSlot=Secondary");
             Console.WriteLine("rotation=primary-to-secondary");
-            return 0;
+            return ExitCodes.Success;
         }
     }
 }

@@ -99,7 +99,7 @@ namespace BrataDex.Cli.Commands
 
             // A success summary is used only with exit code 0; a non-empty summary on a failed run
             // falls through to the exit-code report.
-            if (outcome.ExitCode == 0 && !string.IsNullOrEmpty(outcome.OperatorSummary))
+            if (outcome.ExitCode == ExitCodes.Success && !string.IsNullOrEmpty(outcome.OperatorSummary))
             {
                 return OperatorReport.Success(OperationKind.Send, outcome.OperatorSummary);
             }

@@ -45,7 +45,7 @@ namespace BrataDex.Cli.Commands
 
             context.Logger.Info("set-api-key-slot command was executed. activeSlot=" + ApiKeyProvider.SlotToString(slot) + ".");
             Console.WriteLine("activeSlot=" + ApiKeyProvider.SlotToString(slot));
-            return 0;
+            return ExitCodes.Success;
         }
     }
 }
