@@ -38,7 +38,7 @@ namespace BrataDex
             if (args != null && args.Length >= 1
                 && string.Equals(args[0], "print-ready-window", StringComparison.OrdinalIgnoreCase))
             {
-                return global::BrataDex.Gui.PrintReadyWindowProgram.Run(args);
+                return Gui.PrintReadyWindowProgram.Run(args);
             }
 
             // Help and version requests exit with 0 before settings load, so they work even where
