@@ -1,7 +1,7 @@
 namespace BrataDex.Commands
 {
     /// <summary>
-    /// Statuses reported for the confirmation polling of a response-driven send (plans/2026-06-24.md).
+    /// Statuses reported for the confirmation polling of a response-driven send.
     /// </summary>
     internal static class SendConfirmationStatuses
     {

@@ -1,8 +1,7 @@
 namespace BrataDex.Commands
 {
     /// <summary>
-    /// Identifying words of the per-workflow final state written to the log
-    /// (plans/2026-07-02.md, Finding 3.1).
+    /// Identifying words of the per-workflow final state written to the log.
     /// </summary>
     /// <remarks>
     /// Every reply contributes its own final state
