@@ -9,8 +9,8 @@ namespace BrataDex.Commands
 
         public static bool IsIntegrityWarning(string state)
         {
-            // Reference equality on the string literals; these work only because the constants are
-            // interned. not-provided is not a warning.
+            // String == compares the values, ordinal and case-sensitive. not-provided is not a
+            // warning.
             return state == Mismatch || state == NotVerifiable;
         }
     }
