@@ -254,7 +254,7 @@ namespace BrataDex.Commands
             PrintReadyRebuildResult result)
         {
             string ownStem = ReceivedFileStorage.PrintReadyStemFor(Path.GetFileName(rawPath));
-            string unassignedPath = ReceivedFileStorage.PrintReadyPathFor(rawPath);
+            string undividedPath = ReceivedFileStorage.PrintReadyPathFor(rawPath);
             int owners;
             int index;
 
@@ -282,7 +282,7 @@ namespace BrataDex.Commands
             {
                 // The undivided copy carries the reply's own stem, which is always in stemOwners.
                 // Checking it here would therefore skip every reply.
-                if (string.Equals(stale[index], unassignedPath, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(stale[index], undividedPath, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
