@@ -61,7 +61,7 @@ namespace BrataDex.Commands
             // Candidates are tried in order; the index of the one that succeeds decides whether
             // the reply counts as stored outside the output folder.
             IList<string> writeTargets = BuildStoreCandidates(targetDirectory, logger);
-            Exception lastFailure = null;
+            Exception firstFailure = null;
             storedOutsideOutputFolder = false;
             for (int pass = 0; pass < writeTargets.Count; pass++)
             {
@@ -77,7 +77,7 @@ namespace BrataDex.Commands
                     {
                         // The first failure, not the last, is attached here because it explains
                         // why the configured directory was skipped.
-                        logger.Error("event=received-file-stored-outside-output-folder protocol=" + protocolNumber + " configured=" + targetDirectory + " stored=" + rawPath + ".", lastFailure);
+                        logger.Error("event=received-file-stored-outside-output-folder protocol=" + protocolNumber + " configured=" + targetDirectory + " stored=" + rawPath + ".", firstFailure);
                     }
                     return rawPath;
                 }
@@ -85,9 +85,9 @@ namespace BrataDex.Commands
                 {
                     // Only the first exception is kept, so the error rethrown when every candidate
                     // fails is the one from the configured directory.
-                    if (lastFailure == null)
+                    if (firstFailure == null)
                     {
-                        lastFailure = ex;
+                        firstFailure = ex;
                     }
                     if (logger != null)
                     {
@@ -95,11 +95,11 @@ namespace BrataDex.Commands
                     }
                 }
             }
-            if (lastFailure != null)
+            if (firstFailure != null)
             {
                 // The rethrow resets the stack trace to this line; the original message and type
                 // are preserved.
-                throw lastFailure;
+                throw firstFailure;
             }
             // This is reached only when the candidate list is empty, meaning every path was empty
             // or rejected by GetFullPath.
