@@ -173,16 +173,16 @@ namespace BrataDex.Commands
                     }
 
                     // The internal copy is made only when the layout is readable and the formatter
-                    // reports it classified. Otherwise the file falls through to the plain-text
+                    // reports it as text. Otherwise the file falls through to the plain-text
                     // path.
                     if (ReceivedReplyClassifier.HasReadableLayout(kind))
                     {
-                        bool classified;
+                        bool isText;
                         byte[] pdf = PrintReadyPdfFormatter.Build(
                             rawContent,
                             "INTERN – NICHT WEITERGEBEN: enthält die Fälle aller Dienstgeber dieser Datei",
-                            out classified);
-                        if (classified)
+                            out isText);
+                        if (isText)
                         {
                             result.WrittenFiles.Add(UniqueFileWriter.Write(outputPath, stem, "_INTERN", ".pdf", pdf));
                             result.ProcessedFileCount++;

@@ -193,17 +193,17 @@ namespace BrataDex.Commands
             }
             else
             {
-                bool classified;
+                bool isText;
                 byte[] fallback = PrintReadyPdfFormatter.Build(
                     rawContent,
                     "INTERN – NICHT WEITERGEBEN: enthält die Fälle aller Dienstgeber dieser Datei",
-                    out classified);
+                    out isText);
                 // Every unsplittable reply counts as a fallback, whether or not an internal copy
                 // can be made.
                 RecordFallback(rawPath, kind, diagnostic, result);
-                // An unclassified reply returns before any claim, write or removal, so its earlier
-                // copies stay as they are.
-                if (!classified)
+                // A reply that is not text returns before any claim, write or removal, so its
+                // earlier copies stay as they are.
+                if (!isText)
                 {
                     result.AddWarning("A reply that cannot be listed was left as it is; an earlier print-ready"
                         + " copy of it may hold the cases of several Dienstgeber: " + rawPath);
