@@ -545,7 +545,7 @@ namespace BrataDex.Commands
             {
                 // The buffer is capped at the current file length, so the cast to int cannot
                 // overflow when length is an int.
-                byte[] content = new byte[(int)Math.Min((long)length, stream.Length)];
+                byte[] content = new byte[(int)Math.Min(length, stream.Length)];
                 int offset = 0;
                 while (offset < content.Length)
                 {

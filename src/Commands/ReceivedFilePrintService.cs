@@ -511,7 +511,7 @@ namespace BrataDex.Commands
             StringBuilder kept = new StringBuilder(folded.Length);
             for (int i = 0; i < folded.Length; i++)
             {
-                if (folded[i] >= ' ' && folded[i] != (char)127)
+                if (folded[i] >= ' ' && folded[i] != 127)
                 {
                     kept.Append(folded[i]);
                 }
