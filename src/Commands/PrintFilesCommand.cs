@@ -204,11 +204,10 @@ namespace BrataDex.Commands
 
                     // The text copy keeps the source file name and is not renamed to a print-ready
                     // stem.
-                    string writtenPath = UniqueFileWriter.Write(
+                    result.WrittenFiles.Add(UniqueFileWriter.Write(
                         outputPath,
                         BuildDryRunOutputFileName(Path.GetFileName(sourcePath)),
-                        normalized);
-                    result.WrittenFiles.Add(writtenPath);
+                        normalized));
                     result.ProcessedFileCount++;
                     // ProcessedFileCount counts every written text copy, but NormalizedFileCount
                     // counts only those whose page breaks changed.

@@ -122,10 +122,9 @@ namespace BrataDex.Commands
                 // The handoff is left in place before signalling, so a window that is already open
                 // can pick it up when signalled.
                 OverviewWindowLock.LeavePendingHandoff(handoff);
-                var lockResult = OverviewWindowLock.SignalOpenWindow(handoff.ReplyFolder);
                 // An open window for this folder took the handoff, so no second process is
                 // started.
-                if (lockResult)
+                if (OverviewWindowLock.SignalOpenWindow(handoff.ReplyFolder))
                 {
                     Log(
                         logger,
