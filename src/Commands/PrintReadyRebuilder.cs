@@ -151,9 +151,9 @@ namespace BrataDex.Commands
                 return;
             }
 
-            // 33554432 bytes is 32 MiB. A larger reply is recorded as a fallback without being
-            // read, and its existing copies are left unchanged.
-            if (rawFile.Length > 33554432L)
+            // The renderer's limit is 32 MiB. A larger reply is recorded as a fallback without
+            // being read, and its existing copies are left unchanged.
+            if (rawFile.Length > ReadableReplyRenderer.MaxPayloadBytes)
             {
                 RecordFallback(rawPath, kind, "too-large", result);
                 result.AddWarning("A reply too large to read was left as it is; an earlier print-ready copy"
