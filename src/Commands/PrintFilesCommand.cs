@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using BrataDex.Logging;
 using BrataDex.Rendering;
+using BrataDex.Status;
 
 namespace BrataDex.Commands
 {
@@ -58,7 +59,7 @@ namespace BrataDex.Commands
 
                 // In a dry run the exit code is 1 when any file failed and 0 otherwise. The third
                 // value is the normalized count, not the number of files written.
-                return new PrintFilesResult(result.FailedFileCount > 0 ? 1 : 0, result.Status, result.NormalizedFileCount, true);
+                return new PrintFilesResult(result.FailedFileCount > 0 ? ExitCodes.Failure : ExitCodes.Success, result.Status, result.NormalizedFileCount, true);
             }
 
             Console.WriteLine("print.mode=print");
@@ -75,7 +76,7 @@ namespace BrataDex.Commands
                 Console.WriteLine("print.readableFileCount=0");
                 // When no file is printable, every skipped file is an excluded notice.
                 Console.WriteLine("print.skippedFileCount=" + excludedNoticeCount.ToString());
-                return new PrintFilesResult(0, skippedStatus, 0, false);
+                return new PrintFilesResult(ExitCodes.Success, skippedStatus, 0, false);
             }
 
             // This line is written before the blocking printer dialog, so a caller reading the
@@ -99,7 +100,7 @@ namespace BrataDex.Commands
             // The exit code is 0 only for the statuses accepted by IsSuccessfulPrintStatus. Any
             // other status returns 1.
             return new PrintFilesResult(
-                IsSuccessfulPrintStatus(printResult.Status) ? 0 : 1,
+                IsSuccessfulPrintStatus(printResult.Status) ? ExitCodes.Success : ExitCodes.Failure,
                 printResult.Status,
                 printResult.PrintedFileCount,
                 false);

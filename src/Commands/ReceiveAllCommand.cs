@@ -113,7 +113,7 @@ namespace BrataDex.Commands
                     false,
                     null);
                 logger.Info("event=receive-all-skipped-localcapture correlationId=" + correlationId + ".");
-                return new ReceiveAllResult(0, "skipped-localcapture", 0, 0, string.Empty);
+                return new ReceiveAllResult(ExitCodes.Success, "skipped-localcapture", 0, 0, string.Empty);
             }
 
             ConfirmationWorkflowStateStore store = new ConfirmationWorkflowStateStore(effectiveStateFilePath, logger, false);
@@ -146,7 +146,7 @@ namespace BrataDex.Commands
                     null);
                 // Exit code 3 is shared with the outcome-unknown result, marking runs whose
                 // outcome needs an operator to check.
-                return new ReceiveAllResult(3, "replies-outstanding", 0, 0, string.Empty, 0, OutcomeUnknownReason.None);
+                return new ReceiveAllResult(ExitCodes.Pending, "replies-outstanding", 0, 0, string.Empty, 0, OutcomeUnknownReason.None);
             }
 
             ConfirmationStateRecorder recorder = ConfirmationStateRecorder.ForReceiveOnly(store, correlationId, startedAt);
@@ -236,8 +236,8 @@ namespace BrataDex.Commands
                 // Fallback storage and not-stored replies both give exit code 1, so scripts notice
                 // them even though some files may be on disk.
                 int exitCode = string.Equals(resultStatus, "received", StringComparison.Ordinal)
-                    ? 0
-                    : 1;
+                    ? ExitCodes.Success
+                    : ExitCodes.Failure;
                 logger.Info("event=receive-all-" + resultStatus + " correlationId=" + correlationId + " downloadedCount=" + downloadedReplies.Count.ToString(CultureInfo.InvariantCulture) + " notStoredCount=" + notStoredReplyProtocols.Count.ToString(CultureInfo.InvariantCulture) + ".");
                 WriteOutput(
                     resultStatus,
@@ -279,7 +279,7 @@ namespace BrataDex.Commands
                     lastHttpStatus,
                     recorder.AnyWriteFailed,
                     null);
-                return new ReceiveAllResult(3, FailureCategories.ToToken(FailureCategory.OutcomeUnknown), 0, 0, string.Empty, 0, lastOutcomeUnknown) { HttpStatus = lastHttpStatus };
+                return new ReceiveAllResult(ExitCodes.Pending, FailureCategories.ToToken(FailureCategory.OutcomeUnknown), 0, 0, string.Empty, 0, lastOutcomeUnknown) { HttpStatus = lastHttpStatus };
             }
 
             // A null list status means no list answer was parsed, such as after a transport error
@@ -300,7 +300,7 @@ namespace BrataDex.Commands
                     lastHttpStatus,
                     recorder.AnyWriteFailed,
                     null);
-                return new ReceiveAllResult(1, "failed", 0, 0, listStatus);
+                return new ReceiveAllResult(ExitCodes.Failure, "failed", 0, 0, listStatus);
             }
 
             logger.Info("event=receive-all-no-replies correlationId=" + correlationId + ".");
@@ -317,7 +317,7 @@ namespace BrataDex.Commands
                 lastHttpStatus,
                 recorder.AnyWriteFailed,
                 null);
-            return new ReceiveAllResult(0, "no-replies", 0, 0, string.Empty);
+            return new ReceiveAllResult(ExitCodes.Success, "no-replies", 0, 0, string.Empty);
         }
 
         private static string ResolveFallbackStoreDirectory(IList<ReceivedReplyDownload> downloaded)

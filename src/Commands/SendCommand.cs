@@ -139,15 +139,15 @@ namespace BrataDex.Commands
             FailureCategory category = result.StatusInfo.Category;
             if (category == FailureCategory.Pending || category == FailureCategory.OutcomeUnknown)
             {
-                return 3;
+                return ExitCodes.Pending;
             }
 
             if (category == FailureCategory.LocalCapture)
             {
-                return 0;
+                return ExitCodes.Success;
             }
 
-            return result.IsAcceptedForProcessing ? 0 : 1;
+            return result.IsAcceptedForProcessing ? ExitCodes.Success : ExitCodes.Failure;
         }
 
         /// <summary>

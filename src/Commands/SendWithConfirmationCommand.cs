@@ -333,7 +333,7 @@ namespace BrataDex.Commands
 
                 operatorIsLocalCapture = true;
 
-                return 0;
+                return ExitCodes.Success;
             }
 
             // Statuses that do not qualify for polling end the run here. When the send outcome is
@@ -373,7 +373,7 @@ namespace BrataDex.Commands
                     LastError = lastError
                 });
 
-                return settlesOutcomeUnknown ? 3 : 1;
+                return settlesOutcomeUnknown ? ExitCodes.Pending : ExitCodes.Failure;
             }
 
             // Reached for a pollable send with no protocol to correlate on, typically a 405 whose
@@ -403,7 +403,7 @@ namespace BrataDex.Commands
                     LastError = lastError
                 });
 
-                return 3;
+                return ExitCodes.Pending;
             }
 
             return PollUntilConfirmed(
@@ -568,7 +568,7 @@ namespace BrataDex.Commands
                                             LastError = lastError
                                         });
 
-                                        return 3;
+                                        return ExitCodes.Pending;
                                     }
 
                                     ReceivedFileSaveResult savedFile = ReceivedFileStorage.Save(
@@ -641,7 +641,7 @@ namespace BrataDex.Commands
                                         ? "Die Meldung wurde an TORVOZA übermittelt und die Rückmeldung wurde abgeholt und gedruckt."
                                         : "Die Meldung wurde an TORVOZA übermittelt und die Rückmeldung wurde abgeholt.";
 
-                                    return 0;
+                                    return ExitCodes.Success;
                                 }
 
                                 // 407 ends the run as pending rather than retrying, because the
@@ -673,7 +673,7 @@ namespace BrataDex.Commands
                                         LastError = lastError
                                     });
 
-                                    return 3;
+                                    return ExitCodes.Pending;
                                 }
 
                                 // 406 and other unexpected statuses only note the error and keep
@@ -742,7 +742,7 @@ namespace BrataDex.Commands
                 LastError = timeoutMessage
             });
 
-            return 3;
+            return ExitCodes.Pending;
         }
 
         /// <summary>
