@@ -151,9 +151,9 @@ namespace BrataDex.Commands
                 return;
             }
 
-            // 33554432 bytes is 32 MiB. A larger reply is recorded as a fallback without being
-            // read, and its existing copies are left unchanged.
-            if (rawFile.Length > 33554432L)
+            // The renderer's limit is 32 MiB. A larger reply is recorded as a fallback without
+            // being read, and its existing copies are left unchanged.
+            if (rawFile.Length > ReadableReplyRenderer.MaxPayloadBytes)
             {
                 RecordFallback(rawPath, kind, "too-large", result);
                 result.AddWarning("A reply too large to read was left as it is; an earlier print-ready copy"
@@ -193,17 +193,17 @@ namespace BrataDex.Commands
             }
             else
             {
-                bool classified;
+                bool isText;
                 byte[] fallback = PrintReadyPdfFormatter.Build(
                     rawContent,
                     "INTERN – NICHT WEITERGEBEN: enthält die Fälle aller Dienstgeber dieser Datei",
-                    out classified);
+                    out isText);
                 // Every unsplittable reply counts as a fallback, whether or not an internal copy
                 // can be made.
                 RecordFallback(rawPath, kind, diagnostic, result);
-                // An unclassified reply returns before any claim, write or removal, so its earlier
-                // copies stay as they are.
-                if (!classified)
+                // A reply that is not text returns before any claim, write or removal, so its
+                // earlier copies stay as they are.
+                if (!isText)
                 {
                     result.AddWarning("A reply that cannot be listed was left as it is; an earlier print-ready"
                         + " copy of it may hold the cases of several Dienstgeber: " + rawPath);
@@ -254,7 +254,7 @@ namespace BrataDex.Commands
             PrintReadyRebuildResult result)
         {
             string ownStem = ReceivedFileStorage.PrintReadyStemFor(Path.GetFileName(rawPath));
-            string unassignedPath = ReceivedFileStorage.PrintReadyPathFor(rawPath);
+            string undividedPath = ReceivedFileStorage.PrintReadyPathFor(rawPath);
             int owners;
             int index;
 
@@ -282,7 +282,7 @@ namespace BrataDex.Commands
             {
                 // The undivided copy carries the reply's own stem, which is always in stemOwners.
                 // Checking it here would therefore skip every reply.
-                if (string.Equals(stale[index], unassignedPath, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(stale[index], undividedPath, StringComparison.OrdinalIgnoreCase))
                 {
                     continue;
                 }
@@ -545,7 +545,7 @@ namespace BrataDex.Commands
             {
                 // The buffer is capped at the current file length, so the cast to int cannot
                 // overflow when length is an int.
-                byte[] content = new byte[(int)Math.Min((long)length, stream.Length)];
+                byte[] content = new byte[(int)Math.Min(length, stream.Length)];
                 int offset = 0;
                 while (offset < content.Length)
                 {
