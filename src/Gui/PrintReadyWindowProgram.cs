@@ -4,6 +4,7 @@ using System.Windows.Forms;
 using BrataDex.Branding;
 using BrataDex.Logging;
 using BrataDex.Notifications;
+using BrataDex.Status;
 
 namespace BrataDex.Gui
 {
@@ -49,7 +50,7 @@ namespace BrataDex.Gui
                     Console.WriteLine("handoffFile=missing");
                 }
 
-                return 0;
+                return ExitCodes.Success;
             }
 
             OverviewHandoff handoff;
@@ -63,7 +64,7 @@ namespace BrataDex.Gui
                 // An unreadable handoff is deleted too, so the same bad file is not picked up
                 // again on the next launch.
                 TryDelete(handoffFile);
-                return 0;
+                return ExitCodes.Success;
             }
 
             // The handoff is consumed on read: it is deleted before the window opens or the
@@ -81,18 +82,18 @@ namespace BrataDex.Gui
                     Console.WriteLine("overview.error=" + describeFailure.Message);
                 }
 
-                return 0;
+                return ExitCodes.Success;
             }
 
             // A non-interactive session or suppression by the environment ends quietly after the
             // handoff has already been deleted.
             if (!Notifications.DialogSuppression.IsInteractiveSession() || Notifications.DialogSuppression.IsSuppressedByEnvironment())
             {
-                return 0;
+                return ExitCodes.Success;
             }
 
             ShowWindow(handoff);
-            return 0;
+            return ExitCodes.Success;
         }
 
         /// <summary>
